@@ -139,6 +139,12 @@ partial class TempFileUploader:IDisposable
 
     public int ContentLength { get { return this.FileLength;} }
 
+    // The whole entity body went to the temp file in LoadRequest; nothing is left to read.
+    public int ReadEntityBody(byte[] buffer, int size)
+    {
+        return 0;
+    }
+
     public Stream OpenFileStream()
     {
         return new FileStream(TempFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);

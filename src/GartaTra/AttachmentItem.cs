@@ -275,7 +275,7 @@ namespace GartaTra
 
             // The target is resolved to a full path before either branch runs, so both branches
             // get the same target.
-            newpath = UploaderHelper.GetFullPath(newpath);
+            newpath = UploadHelper.GetFullPath(newpath);
             if (this._isCustom)
             {
                 this.Owner.ValidateCustomProvider();
@@ -339,7 +339,7 @@ namespace GartaTra
         public void MoveTo(String newpath)
         {
             if (newpath == null) throw new ArgumentNullException("newpath");
-            newpath = UploaderHelper.GetFullPath(newpath);
+            newpath = UploadHelper.GetFullPath(newpath);
             if (this._isCustom)
             {
                 this.Owner.ValidateCustomProvider();
@@ -582,7 +582,7 @@ namespace GartaTra
             {
                 // The file name is HTML-encoded before it is written. The format string itself is
                 // written raw.
-                string display = String.Format(this.ItemTextFormat, HttpUtility.HtmlEncode(this.FileName), this._isCustom ? "" : this.CustomMarkText, UploaderHelper.GetSizeString(this.FileSize), this.FileGuid);
+                string display = String.Format(this.ItemTextFormat, HttpUtility.HtmlEncode(this.FileName), this._isCustom ? "" : this.CustomMarkText, UploadHelper.GetSizeString(this.FileSize), this.FileGuid);
                 writer.Write(display);
             }
             writer.RenderEndTag(); //span

@@ -104,7 +104,7 @@ namespace GartaTra
                 writer.AddStyleAttribute("min-width", Parent.ProgressPanelWidth + "px");
                 // Falls back to the default grid classes only when CssClass is empty, so a class
                 // set by the user replaces them.
-                if (UploaderHelper.IsNullOrEmpty(this.CssClass))
+                if (UploadHelper.IsNullOrEmpty(this.CssClass))
                     writer.AddAttribute(HtmlTextWriterAttribute.Class, "uploadergrid uploaderattachments");
             }
 
@@ -721,9 +721,9 @@ namespace GartaTra
         {
             writer.Write("<br />"); //for cssclassname nowrap
 
-            if (UploaderHelper.IsNullOrEmpty(this.InsertButtonID))
+            if (UploadHelper.IsNullOrEmpty(this.InsertButtonID))
                 this.InsertButton.RenderControl(writer);
-            if (UploaderHelper.IsNullOrEmpty(this.ProgressCtrlID))
+            if (UploadHelper.IsNullOrEmpty(this.ProgressCtrlID))
                 ProgressPanel.RenderControl(writer);
 
             this.TableStyle.AddAttributesToRender(writer);
@@ -753,7 +753,7 @@ namespace GartaTra
                 // the size and a guid in that order, which is the order ItemTextTemplate must use.
                 // For the first row the name is File1.rar and the size is 3 × 12345 = 37035 bytes,
                 // shown through GetSizeString.
-                string text = string.Format(this.ItemTextTemplate, "File" + (i + 1) + ".rar", DirtyText, UploaderHelper.GetSizeString((i + 3) * 12345), Guid.NewGuid().ToString());
+                string text = string.Format(this.ItemTextTemplate, "File" + (i + 1) + ".rar", DirtyText, UploadHelper.GetSizeString((i + 3) * 12345), Guid.NewGuid().ToString());
 
                 writer.Write(text);
                 writer.RenderEndTag();

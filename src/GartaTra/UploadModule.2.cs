@@ -51,11 +51,11 @@ namespace GartaTra
 		{
 		}
 
-		static string stBeginRequest = UploaderHelper.AppSettings["GartaTra.AjaxUploader.BeginRequest"];
-		static string stAllowSession = UploaderHelper.AppSettings["GartaTra.AjaxUploader.AllowSession"];
-		static string stUseAspNetStream = UploaderHelper.AppSettings["GartaTra.AjaxUploader.UseAspNetStream"];
-		static string stHideDirectory = UploaderHelper.AppSettings["GartaTra.AjaxUploader.HideDirectory"];
-		static string stShowStackTrace = UploaderHelper.AppSettings["GartaTra.AjaxUploader.ShowStackTrace"];
+		static string stBeginRequest = UploadHelper.AppSettings["GartaTra.AjaxUploader.BeginRequest"];
+		static string stAllowSession = UploadHelper.AppSettings["GartaTra.AjaxUploader.AllowSession"];
+		static string stUseAspNetStream = UploadHelper.AppSettings["GartaTra.AjaxUploader.UseAspNetStream"];
+		static string stHideDirectory = UploadHelper.AppSettings["GartaTra.AjaxUploader.HideDirectory"];
+		static string stShowStackTrace = UploadHelper.AppSettings["GartaTra.AjaxUploader.ShowStackTrace"];
 
 		private UploadStatus currentStreamState;
 		private HttpWorkerRequest currentWorkerRequest;
@@ -76,7 +76,7 @@ namespace GartaTra
 
 		internal static string GetUploadId(HttpContext context)
 		{
-			string s = UploaderHelper.GetUploadParam(context, "_UploadID");
+			string s = UploadHelper.GetUploadParam(context, "_UploadID");
 			if (s != null)
 			{
 				bool valid = true;
@@ -119,7 +119,7 @@ namespace GartaTra
 		internal static void ReportException(HttpContext context,Exception exp,string fileLengthForAddon)
 		{
 			string s = exp.Message;
-			if (!UploaderHelper.IsNullOrEmpty(UploaderHelper.GetUploadParam(context, "_UploaderDebugMode")))
+			if (!UploadHelper.IsNullOrEmpty(UploadHelper.GetUploadParam(context, "_UploaderDebugMode")))
 			{
 				s = exp.ToString();
 			}
@@ -135,7 +135,7 @@ namespace GartaTra
 			string id = GetUploadId(context);
 			context.Response.ContentType = "text/html";
 			context.Response.Write("<script type='text/javascript'>");
-			context.Response.Write("if(window.parent.CurrentUpload)window.parent.CurrentUpload.UploadError('" + UploaderHelper.JSEncode(id) + "','" + UploaderHelper.JSEncode(error) + "','" + UploaderHelper.JSEncode(fileLengthForAddon) + "')");
+			context.Response.Write("if(window.parent.CurrentUpload)window.parent.CurrentUpload.UploadError('" + UploadHelper.JSEncode(id) + "','" + UploadHelper.JSEncode(error) + "','" + UploadHelper.JSEncode(fileLengthForAddon) + "')");
 			context.Response.Write("</script>");
 		}
 
@@ -144,7 +144,7 @@ namespace GartaTra
 			string id = GetUploadId(context);
 			context.Response.ContentType = "text/html";
 			context.Response.Write("<script type='text/javascript'>");
-			context.Response.Write("if(window.parent.CurrentUpload)window.parent.CurrentUpload.UploadOK('" + UploaderHelper.JSEncode(id) + "','" + resultGuid.ToString() + "','" + UploaderHelper.JSEncode(fileLengthForAddon) + "')");
+			context.Response.Write("if(window.parent.CurrentUpload)window.parent.CurrentUpload.UploadOK('" + UploadHelper.JSEncode(id) + "','" + resultGuid.ToString() + "','" + UploadHelper.JSEncode(fileLengthForAddon) + "')");
 			context.Response.Write("</script>");
 		}
 
@@ -153,7 +153,7 @@ namespace GartaTra
 			string id = GetUploadId(context);
 			context.Response.ContentType = "text/html";
 			context.Response.Write("<script type='text/javascript'>");
-			context.Response.Write("if(window.parent.CurrentUpload)window.parent.CurrentUpload.UploadNoFile('" + UploaderHelper.JSEncode(id) + "')");
+			context.Response.Write("if(window.parent.CurrentUpload)window.parent.CurrentUpload.UploadNoFile('" + UploadHelper.JSEncode(id) + "')");
 			context.Response.Write("</script>");
 		}
 
@@ -170,9 +170,9 @@ namespace GartaTra
 				{
 					return uploadModuleSkipKB;
 				}
-				string s = UploaderHelper.AppSettings["GartaTra.AjaxUploader.SkipKB"];
+				string s = UploadHelper.AppSettings["GartaTra.AjaxUploader.SkipKB"];
 				int i = 100;
-				if (!UploaderHelper.IsNullOrEmpty(s))
+				if (!UploadHelper.IsNullOrEmpty(s))
 				{
 					try
 					{
@@ -197,12 +197,12 @@ namespace GartaTra
 			{
 				return;
 			}
-			string useUploadModule = UploaderHelper.GetUploadParam(context, "UseUploadModule");
+			string useUploadModule = UploadHelper.GetUploadParam(context, "UseUploadModule");
 			if (useUploadModule == null)
 			{
 				return;
 			}
-			if (UploaderHelper.GetUploadParam(context, "_Namespace") != "GartaTra")
+			if (UploadHelper.GetUploadParam(context, "_Namespace") != "GartaTra")
 			{
 				return;
 			}
@@ -211,7 +211,7 @@ namespace GartaTra
 				string s = context.Request.Headers["Authorization"];
 				if (s != null && s.StartsWith("NTLM "))
 				{
-					context.Response.Write("Error:" + UploaderHelper.JSEncode("Unable upload data via Flash+NTLM"));
+					context.Response.Write("Error:" + UploadHelper.JSEncode("Unable upload data via Flash+NTLM"));
 					AbortContext(context);
 					return;
 				}
@@ -220,15 +220,15 @@ namespace GartaTra
 			context.Response.Cache.SetAllowResponseInBrowserHistory(false);
 
 #region addon pre-process
-			string addon = UploaderHelper.GetUploadParam(context, "_Addon");
-			if (!UploaderHelper.IsNullOrEmpty(addon))
+			string addon = UploadHelper.GetUploadParam(context, "_Addon");
+			if (!UploadHelper.IsNullOrEmpty(addon))
 			{
 				if (addon == "upload")
 				{
-					Guid addonGuid = new Guid(UploaderHelper.GetUploadParam(context, "_AddonGuid"));
+					Guid addonGuid = new Guid(UploadHelper.GetUploadParam(context, "_AddonGuid"));
 					string uploaderError;
 					uploaderError = (string)context.Cache["UploaderError:" + addonGuid.ToString()];
-					if (UploaderHelper.GetUploadParam(context, "GetUploaderError") == "1")
+					if (UploadHelper.GetUploadParam(context, "GetUploaderError") == "1")
 					{
 						if (uploaderError == null)
 						{
@@ -264,7 +264,7 @@ namespace GartaTra
 			}
 #endregion
 
-			if (UploaderHelper.GetUploadParam(context, "CheckUploadStatus") == "True")
+			if (UploadHelper.GetUploadParam(context, "CheckUploadStatus") == "True")
 			{
 				WriteUploadStatus(context);
 				return;
@@ -280,7 +280,7 @@ namespace GartaTra
 			CreateRewritePath(context);
 		}
 
-		static string stRewritePath = UploaderHelper.AppSettings["GartaTra.AjaxUploader.RewritePath"];
+		static string stRewritePath = UploadHelper.AppSettings["GartaTra.AjaxUploader.RewritePath"];
 
 		private static void CreateRewritePath(HttpContext context)
 		{
@@ -346,15 +346,15 @@ namespace GartaTra
 			{
 				return false;
 			}
-			string type = UploaderHelper.GetUploadParam(context, "type");
-			if (UploaderHelper.IsNullOrEmpty(type))
+			string type = UploadHelper.GetUploadParam(context, "type");
+			if (UploadHelper.IsNullOrEmpty(type))
 			{
 				return false;
 			}
 
 			context.Response.ClearHeaders();
 			string ifModifiedSince = context.Request.Headers["If-Modified-Since"];
-			if (!UploaderHelper.IsNullOrEmpty(ifModifiedSince))
+			if (!UploadHelper.IsNullOrEmpty(ifModifiedSince))
 			{
 				int i = ifModifiedSince.IndexOf(";");
 				if (i != -1)
@@ -362,7 +362,7 @@ namespace GartaTra
 					ifModifiedSince = ifModifiedSince.Substring(0, i).Trim();
 				}
 			}
-			if (!UploaderHelper.IsNullOrEmpty(ifModifiedSince))
+			if (!UploadHelper.IsNullOrEmpty(ifModifiedSince))
 			{
 				bool parsed = false;
 				DateTime transfered = DateTime.MinValue;
@@ -377,7 +377,7 @@ namespace GartaTra
 				}
 				if (parsed)
 				{
-					TimeSpan ts = UploaderHelper.AssemblyFileTime - transfered;
+					TimeSpan ts = UploadHelper.AssemblyFileTime - transfered;
 					//精度到秒
 					if (ts.TotalSeconds < 1 && ts.TotalSeconds > -1)
 					{
@@ -392,7 +392,7 @@ namespace GartaTra
 				context.Response.ContentType = "text/html";
 				context.Response.Cache.SetETag(Guid.NewGuid().ToString());
 				context.Response.Cache.SetCacheability(HttpCacheability.Public);
-				context.Response.Cache.SetLastModified(UploaderHelper.AssemblyFileTime);
+				context.Response.Cache.SetLastModified(UploadHelper.AssemblyFileTime);
 				context.Response.AddHeader("Expires", DateTime.Now.AddMonths(5).ToString("R"));
 				context.Response.Write("<html><head><title>EMPTY</title></head><body></body></html>");
 			}
@@ -401,16 +401,16 @@ namespace GartaTra
 				context.Response.ContentType = "text/javascript";
 				context.Response.Cache.SetETag(Guid.NewGuid().ToString());
 				context.Response.Cache.SetCacheability(HttpCacheability.Public);
-				context.Response.Cache.SetLastModified(UploaderHelper.AssemblyFileTime);
-				if (!UploaderHelper.IsNullOrEmpty(context.Request.QueryString["_ver"]))
+				context.Response.Cache.SetLastModified(UploadHelper.AssemblyFileTime);
+				if (!UploadHelper.IsNullOrEmpty(context.Request.QueryString["_ver"]))
 				{
 					context.Response.AddHeader("Expires", DateTime.Now.AddMonths(5).ToString("R"));
 				}
-				context.Response.Write(UploaderHelper.GetScriptCode());
+				context.Response.Write(UploadHelper.GetScriptCode());
 			}
 			else if (type == "file")
 			{
-				string file = UploaderHelper.GetUploadParam(context, "file");
+				string file = UploadHelper.GetUploadParam(context, "file");
 				if (file == null)
 				{
 					context.Response.Status = "404 (Not Found)";
@@ -444,12 +444,12 @@ namespace GartaTra
 					sf.Read(buffer, 0, buffer.Length);
 					context.Response.AddHeader("Content-Length", buffer.Length.ToString());
 					context.Response.AddHeader("UploaderResource", "4");
-					if (!UploaderHelper.IsNullOrEmpty(context.Request.QueryString["_ver"]))
+					if (!UploadHelper.IsNullOrEmpty(context.Request.QueryString["_ver"]))
 					{
 						context.Response.Cache.SetExpires(DateTime.Now.AddMonths(5));
 					}
 					context.Response.Cache.SetETag(Guid.NewGuid().ToString());
-					context.Response.Cache.SetLastModified(UploaderHelper.AssemblyFileTime);
+					context.Response.Cache.SetLastModified(UploadHelper.AssemblyFileTime);
 					context.Response.Cache.SetCacheability(HttpCacheability.Public);
 
 					context.Response.BinaryWrite(buffer);
@@ -463,7 +463,7 @@ namespace GartaTra
 			string filePath = context.Request.FilePath;
 			string ip = context.Request.UserHostAddress;
 			string name = context.Request.UserHostName;
-			string id = UploaderHelper.GetUploadParam(context, "_UploadID");
+			string id = UploadHelper.GetUploadParam(context, "_UploadID");
 			return "UploadModule:" + filePath + ":" + ip + ":" + name + ":" + id;
 		}
 
@@ -473,8 +473,8 @@ namespace GartaTra
 
 			string key = GetStreamKey(context);
 			//超出大小，中断处理，返回错误信息
-			string maxSize = UploaderHelper.GetUploadParam(context, "_MaxSizeKB");
-			if (!UploaderHelper.IsNullOrEmpty(maxSize) && length > int.Parse(maxSize) * 1024)
+			string maxSize = UploadHelper.GetUploadParam(context, "_MaxSizeKB");
+			if (!UploadHelper.IsNullOrEmpty(maxSize) && length > int.Parse(maxSize) * 1024)
 			{
 				string error = "Error:TOOLARGE:" + length;
 				currentStreamState.Error = error;
@@ -583,7 +583,7 @@ namespace GartaTra
 				context.Response.Write(x.Intercept ? "true" : "false");
 				context.Response.Write(",");
 				context.Response.Write("Error:");
-				context.Response.Write(x.Error == null ? "null" : ("'" + UploaderHelper.JSEncode(x.Error) + "'"));
+				context.Response.Write(x.Error == null ? "null" : ("'" + UploadHelper.JSEncode(x.Error) + "'"));
 				context.Response.Write(",");
 
 				context.Response.Write("$:0}");
@@ -593,13 +593,13 @@ namespace GartaTra
 
 		public static bool HandleAddonUpload(HttpContext context)
 		{
-			string fileLength = UploaderHelper.GetUploadParam(context, "_Addon");
-			if (UploaderHelper.IsNullOrEmpty(fileLength))
+			string fileLength = UploadHelper.GetUploadParam(context, "_Addon");
+			if (UploadHelper.IsNullOrEmpty(fileLength))
 			{
 				return false;
 			}
-			Guid uploadGuid = new Guid(UploaderHelper.GetUploadParam(context, "_AddonGuid"));
-			if (UploaderHelper.GetUploadParam(context, "GetUploaderError") == "1")
+			Guid uploadGuid = new Guid(UploadHelper.GetUploadParam(context, "_AddonGuid"));
+			if (UploadHelper.GetUploadParam(context, "GetUploaderError") == "1")
 			{
 				string uploaderError = (string)context.Cache["UploaderError:" + uploadGuid.ToString()];
 				if (uploaderError == null)
@@ -658,7 +658,7 @@ namespace GartaTra
 						{
 							throw new Exception("Guid already exists!");
 						}
-						provider.Save(uploadGuid, UploaderHelper.GetFileName(fileName), new MemoryStream(bs));
+						provider.Save(uploadGuid, UploadHelper.GetFileName(fileName), new MemoryStream(bs));
 					}
 					else
 					{
@@ -672,7 +672,7 @@ namespace GartaTra
 							throw new Exception("File is persisted?");
 						}
 						provider.TrimToLength(uploadGuid, start);
-						provider.AppendData(uploadGuid, UploaderHelper.GetFileName(fileName), new MemoryStream(bs));
+						provider.AppendData(uploadGuid, UploadHelper.GetFileName(fileName), new MemoryStream(bs));
 					}
 				}
 			}
@@ -698,7 +698,7 @@ namespace GartaTra
 
 		private static bool HandleAddon2(HttpContext context,Guid uploadGuid)
 		{
-			if (UploaderHelper.GetUploadParam(context, "_GetAddonInfo") == "size")
+			if (UploadHelper.GetUploadParam(context, "_GetAddonInfo") == "size")
 			{
 				using (UploaderProvider provider = UploaderProvider.CreateProvider(context, null,true))
 				{
@@ -727,10 +727,10 @@ namespace GartaTra
 				string addonPartialType = context.Request.Headers["GartaTra.AjaxUploader.Partial"];
 
 				HttpPostedFile file = context.Request.Files[0];
-				if (!UploaderHelper.IsNullOrEmpty(addonPartialType))
+				if (!UploadHelper.IsNullOrEmpty(addonPartialType))
 				{
 					string addonPartialSize = context.Request.Headers["GartaTra.AjaxUploader.PartialSize"];
-					if (!UploaderHelper.IsNullOrEmpty(addonPartialSize))
+					if (!UploadHelper.IsNullOrEmpty(addonPartialSize))
 					{
 						int i = int.Parse(addonPartialSize);
 						if (file.ContentLength != i)
@@ -748,13 +748,13 @@ namespace GartaTra
 						bool isPersisted;
 						bool exists = provider.GetInfo(uploadGuid, out actualName, out actualLength, out isPersisted);
 
-						if (UploaderHelper.IsNullOrEmpty(addonPartialType))
+						if (UploadHelper.IsNullOrEmpty(addonPartialType))
 						{
 							if (exists)
 							{
 								throw new Exception("X1 Guid Error!");
 							}
-							provider.Save(uploadGuid, UploaderHelper.GetFileName(file.FileName), stream);
+							provider.Save(uploadGuid, UploadHelper.GetFileName(file.FileName), stream);
 						}
 						else if (addonPartialType == "Start")
 						{
@@ -762,7 +762,7 @@ namespace GartaTra
 							{
 								throw new Exception("Guid already exists!");
 							}
-							provider.Save(uploadGuid, UploaderHelper.GetFileName(file.FileName), stream);
+							provider.Save(uploadGuid, UploadHelper.GetFileName(file.FileName), stream);
 						}
 						else if (addonPartialType == "Part" || addonPartialType == "Last")
 						{
@@ -774,7 +774,7 @@ namespace GartaTra
 							{
 								throw new Exception("File is persisted?");
 							}
-							provider.AppendData(uploadGuid, UploaderHelper.GetFileName(file.FileName), stream);
+							provider.AppendData(uploadGuid, UploadHelper.GetFileName(file.FileName), stream);
 						}
 						else
 						{
@@ -800,7 +800,7 @@ namespace GartaTra
 				}
 				else
 				{
-					context.Response.Write("Error:" + UploaderHelper.JSEncode(errorText));
+					context.Response.Write("Error:" + UploadHelper.JSEncode(errorText));
 				}
 				return true;
 			}
@@ -817,7 +817,7 @@ namespace GartaTra
 				return;
 			}
 
-			Guid uploadGuid = new Guid(UploaderHelper.GetUploadParam(context, "_AddonGuid"));
+			Guid uploadGuid = new Guid(UploadHelper.GetUploadParam(context, "_AddonGuid"));
 			bool readFileFromWaitingRequest = false;
 			try
 			{
@@ -851,7 +851,7 @@ namespace GartaTra
 							HttpPostedFile file = context.Request.Files[0];
 							using (Stream stream = file.InputStream)
 							{
-								provider.Save(uploadGuid, UploaderHelper.GetFileName(file.FileName), stream);
+								provider.Save(uploadGuid, UploadHelper.GetFileName(file.FileName), stream);
 							}
 						}
 						else
@@ -878,7 +878,7 @@ namespace GartaTra
 				}
 				else
 				{
-					context.Response.Write("Error:" + UploaderHelper.JSEncode(errorText));
+					context.Response.Write("Error:" + UploadHelper.JSEncode(errorText));
 				}
 				AbortContext(context);
 				return;
@@ -949,7 +949,7 @@ namespace GartaTra
 
 			if (context.Request.Headers["GartaTra.AjaxUploader.Silverlight"] == "1")
 			{
-				Guid uploadGuid = new Guid(UploaderHelper.GetUploadParam(context, "_AddonGuid"));
+				Guid uploadGuid = new Guid(UploadHelper.GetUploadParam(context, "_AddonGuid"));
 				string errorText = GetErrorText(exp);
 				context.Cache["UploaderError:" + uploadGuid.ToString()] = errorText;
 				try
@@ -1002,16 +1002,16 @@ namespace GartaTra
 				{
 					return false;
 				}
-				if (!UploaderHelper.IsNullOrEmpty(context.Request.Headers["GartaTra.AjaxUploader.Partial"]))
+				if (!UploadHelper.IsNullOrEmpty(context.Request.Headers["GartaTra.AjaxUploader.Partial"]))
 				{
 					return false;
 				}
 			}
-			if (UploaderHelper.GetUploadParam(context, "_GetAddonInfo") == "size")
+			if (UploadHelper.GetUploadParam(context, "_GetAddonInfo") == "size")
 			{
 				return false;
 			}
-			string addon = UploaderHelper.GetUploadParam(context, "_Addon");
+			string addon = UploadHelper.GetUploadParam(context, "_Addon");
 			if (addon == "verify" || addon == "xhttp")
 			{
 				return false;
@@ -1050,7 +1050,7 @@ namespace GartaTra
 
 		private void BeginRequestHandlerInternal(HttpContext context)
 		{
-			ImpersonationHelper.ClearCurrentState();
+			Impersonation.ClearCurrentState();
 			this.currentWorkerRequest = null;
 			this.currentStreamWaitingRequest = null;
 			this.currentError = null;
@@ -1072,8 +1072,8 @@ namespace GartaTra
 			}
 			if (!handled)
 			{
-				string useUploadModule = UploaderHelper.GetUploadParam(context, "UseUploadModule");
-				string checkUploadStatus = UploaderHelper.GetUploadParam(context, "CheckUploadStatus");
+				string useUploadModule = UploadHelper.GetUploadParam(context, "UseUploadModule");
+				string checkUploadStatus = UploadHelper.GetUploadParam(context, "CheckUploadStatus");
 				//如果符合条件，准备构造请求
 				if (checkUploadStatus != "True" && useUploadModule != null && ShouldProxyFormContentType(context))
 				{
@@ -1114,7 +1114,7 @@ namespace GartaTra
 			if (stAllowSession == "true")
 			{
 				HttpContext context = ((HttpApplication)sender).Context;
-				if (UploaderHelper.GetUploadParam(context, "CheckUploadStatus") != "True")
+				if (UploadHelper.GetUploadParam(context, "CheckUploadStatus") != "True")
 				{
 					ProcessRequest(context);
 				}
@@ -1162,7 +1162,7 @@ namespace GartaTra
 			}
 			finally
 			{
-				ImpersonationHelper.ClearCurrentState();
+				Impersonation.ClearCurrentState();
 			}
 		}
 

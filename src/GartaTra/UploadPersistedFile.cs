@@ -147,17 +147,17 @@ namespace GartaTra
         //设计时模式
         protected override void RenderDesignMode(HtmlTextWriter writer)
         {          
-            if(UploaderHelper.IsNullOrEmpty(this.InsertButtonID))                
+            if(UploadHelper.IsNullOrEmpty(this.InsertButtonID))                
                 this.InsertButton.RenderControl(writer);
 
             this.ItemLabelStyle.AddAttributesToRender(writer);
             writer.RenderBeginTag(HtmlTextWriterTag.Span);
-            string s = string.Format(this.ItemTextTemplate, "File123.rar",this.DirtyText,UploaderHelper.GetSizeString(123456d),
+            string s = string.Format(this.ItemTextTemplate, "File123.rar",this.DirtyText,UploadHelper.GetSizeString(123456d),
                 Guid.NewGuid().ToString());
             writer.Write(s);
             writer.RenderEndTag();    
 
-            if(UploaderHelper.IsNullOrEmpty(this.ProgressCtrlID))
+            if(UploadHelper.IsNullOrEmpty(this.ProgressCtrlID))
                 this.ProgressPanel.RenderControl(writer);
 
             
@@ -177,7 +177,7 @@ namespace GartaTra
 
                     writer.RenderBeginTag(HtmlTextWriterTag.Span);
 
-                    string s = string.Format(this.ItemTextTemplate,HttpUtility.HtmlEncode(this.File.FileName),this.DirtyText,UploaderHelper.GetSizeString(this.File.FileSize),
+                    string s = string.Format(this.ItemTextTemplate,HttpUtility.HtmlEncode(this.File.FileName),this.DirtyText,UploadHelper.GetSizeString(this.File.FileSize),
                         this.File.FileGuid);
 
                     writer.Write(s);
@@ -264,7 +264,7 @@ namespace GartaTra
             {
                 throw new ArgumentNullException("newpath");
             }
-            newpath = UploaderHelper.GetFullPath(newpath);
+            newpath = UploadHelper.GetFullPath(newpath);
 
             this.Owner.GetUploaderProvider().MoveTo(this.FileGuid, newpath);
         }
@@ -277,7 +277,7 @@ namespace GartaTra
                 throw new ArgumentNullException("newpath");
             }
 
-            newpath = UploaderHelper.GetFullPath(newpath);
+            newpath = UploadHelper.GetFullPath(newpath);
 
             this.Owner.GetUploaderProvider().CopyTo(this.FileGuid, newpath);
         }

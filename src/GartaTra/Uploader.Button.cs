@@ -173,7 +173,7 @@ namespace GartaTra
         /// </summary>
         protected override void AddControlIDToAttribute(HtmlTextWriter writer, String browseid, String buttonName)
         {
-            if (UploaderHelper.IsNullOrEmpty(browseid))
+            if (UploadHelper.IsNullOrEmpty(browseid))
             {
                 switch (buttonName)
                 {
@@ -196,11 +196,11 @@ namespace GartaTra
 
         protected override void RenderDesignMode(HtmlTextWriter writer)
         {
-            if (UploaderHelper.IsNullOrEmpty(InsertButtonID))
+            if (UploadHelper.IsNullOrEmpty(InsertButtonID))
             {
                 this.InsertButton.RenderControl(writer);
             }
-            if (UploaderHelper.IsNullOrEmpty(ProgressCtrlID))
+            if (UploadHelper.IsNullOrEmpty(ProgressCtrlID))
             {
                 this.ProgressPanel.RenderControl(writer);
             }
@@ -233,12 +233,12 @@ namespace GartaTra
         {
             // The built-in panel is used only when no external progress control is named. It
             // starts hidden, and script shows it during an upload.
-            if (UploaderHelper.IsNullOrEmpty(ProgressCtrlID))
+            if (UploadHelper.IsNullOrEmpty(ProgressCtrlID))
             {
                 writer.AddStyleAttribute("display", "none");
                 // When an external cancel button is named, the built-in cancel button is hidden so
                 // that only one is shown.
-                if (!UploaderHelper.IsNullOrEmpty(CancelButtonID)) this._cancel.Visible = false;
+                if (!UploadHelper.IsNullOrEmpty(CancelButtonID)) this._cancel.Visible = false;
                 this.ProgressPanel.RenderControl(writer);
 
             }
@@ -252,7 +252,7 @@ namespace GartaTra
         {
             // Nothing is rendered when the page supplies its own upload button through
             // InsertButtonID.
-            if (UploaderHelper.IsNullOrEmpty(InsertButtonID))
+            if (UploadHelper.IsNullOrEmpty(InsertButtonID))
             {
                 this.InsertButton.RenderControl(writer);
             }

@@ -20,6 +20,7 @@ namespace GartaTra
         ScriptFile,
         EmbedCode,
         None,
+        LoadFromResourceHandler,
     }
 
     public enum AttachmentItemBehavior

@@ -1668,7 +1668,7 @@ namespace GartaTra
                 throw new ArgumentNullException("stream");
 
             UploaderEventArgs args = ProcessUploadRequest(filesize, filename, null, null, stream);
-            args.DoUpdateLog();
+            args.EnsurePersisted();
             OnFileUploaded(args);
         }
         public void Upload(int filesize, string filename, string temppath)
@@ -1681,7 +1681,7 @@ namespace GartaTra
                 throw new Exception("File not exists : parameter temppath");
 
             UploaderEventArgs args = ProcessUploadRequest(filesize, filename, null, temppath, null);
-            args.DoUpdateLog();
+            args.EnsurePersisted();
             OnFileUploaded(args);
         }
         /// <summary>
@@ -1763,7 +1763,7 @@ namespace GartaTra
                     OnFileValidating(args);
 
 
-                    args.DoValidateLog();
+                    args.MarkAsPersisted();
                 }
                 catch (Exception ex)
                 {
@@ -1826,7 +1826,7 @@ namespace GartaTra
                     UploaderEventArgs args = new UploaderEventArgs(this, fileguid, filename);
                     OnFileValidating(args);
 
-                    args.DoValidateLog();
+                    args.MarkAsPersisted();
 
                     return args;
                 }
@@ -2081,7 +2081,7 @@ namespace GartaTra
         {
             UploadHelper.CheckLicense(Context);
 
-            args.DoUpdateLog();
+            args.EnsurePersisted();
 
             OnFileUploaded(args);
         }

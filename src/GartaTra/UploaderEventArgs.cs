@@ -117,13 +117,13 @@ namespace GartaTra
 		public void MoveTo(string newpath)
 		{
 			if (newpath == null) throw new ArgumentNullException("newpath");
-			newpath = UploaderHelper.GetFullPath(newpath);
+			newpath = UploadHelper.GetFullPath(newpath);
 			_uploader.GetUploaderProvider().MoveTo(FileGuid,newpath);
 		}
 		public void CopyTo(string newpath)
 		{
 			if (newpath == null) throw new ArgumentNullException("newpath");
-			newpath = UploaderHelper.GetFullPath(newpath);
+			newpath = UploadHelper.GetFullPath(newpath);
 			_uploader.GetUploaderProvider().CopyTo(FileGuid,newpath);
 		}
 		#endregion

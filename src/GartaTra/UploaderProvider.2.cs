@@ -669,6 +669,3 @@ namespace GartaTra
 	}
 }
 
-internal class DefaultUploaderProvider : GartaTra.UploaderFileSystemProvider
-{
-}

@@ -49,10 +49,10 @@ namespace GartaTra
 			int maxsize = _maxSizeKB;
 			if (maxsize == -1)
 			{
-				UploaderHelper.GetDefaultMaxSizeKB(out maxsize);
+				UploadHelper.GetDefaultMaxSizeKB(out maxsize);
 			}
 			int globalmaxsize;
-			if (! UploaderHelper.GetGlobalMaxSizeKB(out globalmaxsize)) return maxsize;
+			if (! UploadHelper.GetGlobalMaxSizeKB(out globalmaxsize)) return maxsize;
 			if (maxsize > 0)
 			{
 				return Math.Min(maxsize,globalmaxsize);
@@ -69,7 +69,7 @@ namespace GartaTra
 			get { return _allowedfilemimetypes;}
 			set 
 			{
-				if (UploaderHelper.IsNullOrEmpty(value))
+				if (UploadHelper.IsNullOrEmpty(value))
 				{
 					_allowedfilemimetypes = string.Empty;
 				}
@@ -105,7 +105,7 @@ namespace GartaTra
 			set 
 			{ 
 				if (value != null) value = value.Trim();
-				if (!UploaderHelper.IsNullOrEmpty(value))
+				if (!UploadHelper.IsNullOrEmpty(value))
 				{
 					_allowedfileregexp_impl = new Regex(
 						value,
@@ -131,7 +131,7 @@ namespace GartaTra
 			get { return _allowedfileextensions;}
 			set
 			{
-				if (UploaderHelper.IsNullOrEmpty(value))
+				if (UploadHelper.IsNullOrEmpty(value))
 				{
 					_allowedfileextensions = string.Empty;
 					return;
@@ -155,9 +155,9 @@ namespace GartaTra
 		}
 		public bool MatchExtension(string filename)
 		{
-			if (UploaderHelper.IsNullOrEmpty(_allowedfileextensions)) return true;
+			if (UploadHelper.IsNullOrEmpty(_allowedfileextensions)) return true;
 			string filext = Path.GetExtension(filename);
-			if (UploaderHelper.IsNullOrEmpty(filext)) return false;
+			if (UploadHelper.IsNullOrEmpty(filext)) return false;
 			filext = filext.Remove(0,1).ToLower();
 			string [] exts = _allowedfileextensions.Split(new char[] {','});
 			foreach(string s in exts)
@@ -168,12 +168,12 @@ namespace GartaTra
 		}
 		public bool MatchMimeType(string filename, string filetype)
 		{
-			if (UploaderHelper.IsNullOrEmpty(_allowedfilemimetypes)) return true;
+			if (UploadHelper.IsNullOrEmpty(_allowedfilemimetypes)) return true;
 			if (_allowedfilemimetypes == "*/*") return true;
-			if (UploaderHelper.IsNullOrEmpty(filetype))
+			if (UploadHelper.IsNullOrEmpty(filetype))
 			{
 				filetype = GetFileMimeType(filename);
-				if (UploaderHelper.IsNullOrEmpty(filetype)) return true;
+				if (UploadHelper.IsNullOrEmpty(filetype)) return true;
 			}
 			string [] arrallow = _allowedfilemimetypes.Split(new char[] {','});
 			foreach(string a in arrallow)
@@ -196,7 +196,7 @@ namespace GartaTra
 		/// </summary>
 		public void ValidateFileData(UploaderProvider provider, Guid fileguid)
 		{
-			if (UploaderHelper.IsNullOrEmpty(AllowedFileMimeTypes) && !EnableMimetypeChecking) return;
+			if (UploadHelper.IsNullOrEmpty(AllowedFileMimeTypes) && !EnableMimetypeChecking) return;
 			string filename;
 			int filesize;
 			bool persisted;
