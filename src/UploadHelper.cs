@@ -111,10 +111,10 @@ internal class UploadHelper {
 		if( folderpath == null ) {
 			throw new ArgumentNullException("folderpath");
 		}
-		folderpath = folderpath.ToLower();
+		string key = folderpath.ToLower();
 
 		lock( writePermissionChecked.SyncRoot ) {
-			if( writePermissionChecked.ContainsKey(folderpath) ) return true;
+			if( writePermissionChecked.ContainsKey(key) ) return true;
 
 			string fullpath = Path.Combine(folderpath, "writetest_" + Guid.NewGuid() + ".txt");
 			bool succ = false;
@@ -123,7 +123,7 @@ internal class UploadHelper {
 					sw.Write("This is a test");
 				}
 				succ = true;
-				writePermissionChecked[folderpath] = folderpath;
+				writePermissionChecked[key] = folderpath;
 			} catch {
 			} finally {
 				if( succ ) {
