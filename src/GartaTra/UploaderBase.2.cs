@@ -1615,7 +1615,7 @@ namespace GartaTra
                     }
                     else
                     {
-                        UploadModule.ReportError(Context, "Unable to find the uploaded file from StreamManager(sm==null).", null);
+                        UploadModule.ReportNoFile(Context);
                     }
                     this.Context.Response.End();
 
