@@ -6,7 +6,7 @@ using System.Web.Hosting;
 
 namespace GartaTra.Tests
 {
-    // Runs the example site (example/) in-process on Mono's ASP.NET runtime, as its host does.
+    // Runs the example site (example/, with the test pages of tests/site/) in-process on Mono's ASP.NET runtime, as its host does.
     public class SiteHost : MarshalByRefObject
     {
         public const string Chrome = "Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0 Safari/537.36";
@@ -18,6 +18,8 @@ namespace GartaTra.Tests
             string site = Path.Combine(Path.GetTempPath(), "gartatra-site-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(site, "bin"));
             foreach (string file in Directory.GetFiles(example))
+                File.Copy(file, Path.Combine(site, Path.GetFileName(file)));
+            foreach (string file in Directory.GetFiles(Path.Combine(bin, "../../../site")))
                 File.Copy(file, Path.Combine(site, Path.GetFileName(file)));
             foreach (string dll in new string[] { "GartaTra.dll", "GartaTra.Tests.dll" })
                 File.Copy(Path.Combine(bin, dll), Path.Combine(site, "bin", dll));
@@ -39,15 +41,25 @@ namespace GartaTra.Tests
             return Process("GET", page, query, null, null, userAgent);
         }
 
-        public string PostFile(string page, string query, string field, string fileName, byte[] data, string userAgent)
+        // A multipart/form-data post of the given form fields and one file, as a browser sends it.
+        public string PostFile(string page, string query, string form, string field, string fileName, byte[] data, string userAgent)
         {
             string boundary = "----gartatra" + Guid.NewGuid().ToString("N");
+            StringBuilder head = new StringBuilder();
+            foreach (string pair in form.Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] nv = pair.Split(new char[] { '=' }, 2);
+                head.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + HttpUtility.UrlDecode(nv[0]) + "\"\r\n\r\n" + HttpUtility.UrlDecode(nv[1]) + "\r\n");
+            }
+            if (field != null)
+                head.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + field + "\"; filename=\"" + fileName + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
             MemoryStream body = new MemoryStream();
-            byte[] head = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + field + "\"; filename=\"" + fileName + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
-            byte[] tail = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
-            body.Write(head, 0, head.Length);
-            body.Write(data, 0, data.Length);
-            body.Write(tail, 0, tail.Length);
+            byte[] bytes = Encoding.UTF8.GetBytes(head.ToString());
+            body.Write(bytes, 0, bytes.Length);
+            if (field != null)
+                body.Write(data, 0, data.Length);
+            bytes = Encoding.UTF8.GetBytes((field != null ? "\r\n" : "") + "--" + boundary + "--\r\n");
+            body.Write(bytes, 0, bytes.Length);
             return Process("POST", page, query, "multipart/form-data; boundary=" + boundary, body.ToArray(), userAgent);
         }
 

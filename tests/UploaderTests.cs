@@ -1,36 +1,79 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Web;
 using Xunit;
 
 namespace GartaTra.Tests
 {
     public class UploaderTests
     {
-        static readonly SiteHost site = SiteHost.Start();
+        internal static readonly SiteHost site = SiteHost.Start();
+        const string OldBrowser = "Mozilla/4.0 (compatible; MSIE 5.0; Windows NT 5.0)";
 
-        static string Upload(string id, string fileName, int size)
+        static string Upload(string page, string id, string fileName, int size)
         {
-            return site.PostFile("Default.aspx", "UseUploadModule=Dynamic&_Namespace=GartaTra&_UploadControlID=Uploader1&_MaxSizeKB=1024&_UploadID=" + id,
-                "file", fileName, new byte[size], SiteHost.Chrome);
+            return site.PostFile(page, "UseUploadModule=Dynamic&_Namespace=GartaTra&_UploadControlID=Uploader1&_MaxSizeKB=1024&_UploadID=" + id,
+                "", "file", fileName, new byte[size], SiteHost.Chrome);
+        }
+
+        static string Status(string id)
+        {
+            return site.PostForm("Default.aspx", "UseUploadModule=Dynamic&_Namespace=GartaTra&CheckUploadStatus=True&_UploadID=" + id, "", SiteHost.Chrome);
+        }
+
+        internal static string Hidden(string html, string name)
+        {
+            Match m = Regex.Match(html, "name=\"" + Regex.Escape(name) + "\"[^>]*value=\"([^\"]*)\"");
+            return HttpUtility.UrlEncode(m.Groups[1].Value);
         }
 
         [Fact]
         public void ModuleUploadStoresTheFileAndAnswersItsGuid()
         {
-            string reply = Upload("ok", "a.txt", 200 * 1024);
+            string reply = Upload("Default.aspx", "ok", "a.txt", 200 * 1024);
             Match m = Regex.Match(reply, @"UploadOK\('ok','([0-9a-f-]{36})'");
             Assert.True(m.Success, reply);
             Assert.Single(Directory.GetFiles(site.Root, "*" + m.Groups[1].Value + "*", SearchOption.AllDirectories));
+            Assert.Contains("Finish:true", Status("ok"));
         }
 
         [Fact]
         public void ModuleUploadRefusesTooLargeWrongExtensionAndNoFile()
         {
-            Assert.Contains("UploadError('big','Error:TOOLARGE:", Upload("big", "big.txt", 1100 * 1024));
-            Assert.Contains("UploadError('exe','Error:INVALIDEXT'", Upload("exe", "a.exe", 10));
+            Assert.Contains("UploadError('big','Error:TOOLARGE:", Upload("Default.aspx", "big", "big.txt", 1100 * 1024));
+            Assert.Contains("Error:'Error:TOOLARGE:", Status("big"));
+            Assert.Equal("JSON:null", Status("unknown"));
+            Assert.Contains("UploadError('exe','Error:INVALIDEXT'", Upload("Default.aspx", "exe", "a.exe", 10));
             string reply = site.PostForm("Default.aspx", "UseUploadModule=Dynamic&_Namespace=GartaTra&_UploadControlID=Uploader1&_UploadID=none", "x=1", SiteHost.Chrome);
             Assert.Contains("UploadNoFile('none')", reply);
+        }
+
+        [Fact]
+        public void FileValidatingRunsWhereTheUploadIsValidated()
+        {
+            Assert.Contains("UploadError('v','FileValidating refused a.txt'", Upload("Validating.aspx", "v", "a.txt", 10));
+        }
+
+        [Fact]
+        public void PostbackWithTheGuidStopsAtTheLicenceCheck()
+        {
+            string page = site.Get("Default.aspx", "", SiteHost.Chrome);
+            string guid = Regex.Match(Upload("Default.aspx", "pb", "a.txt", 10), "[0-9a-f-]{36}").Value;
+            string reply = site.PostForm("Default.aspx", "", "__VIEWSTATE=" + Hidden(page, "__VIEWSTATE") + "&__EVENTVALIDATION=" + Hidden(page, "__EVENTVALIDATION")
+                + "&__EVENTTARGET=Uploader1&__EVENTARGUMENT=&Uploader1=" + guid, SiteHost.Chrome);
+            Assert.Contains("no valid license", reply);
+            Assert.DoesNotContain("Uploaded a.txt", reply);
+        }
+
+        [Fact]
+        public void PlainPostbackForOldBrowsersValidatesThenStopsAtTheLicenceCheck()
+        {
+            string page = site.Get("Default.aspx", "", OldBrowser);
+            Assert.Contains("name=\"Uploader1$File\" type=\"file\"", page);
+            string form = "__VIEWSTATE=" + Hidden(page, "__VIEWSTATE") + "&Uploader1=Upload";
+            Assert.Contains("no valid license", site.PostFile("Default.aspx", "", form, "Uploader1$File", "a.txt", new byte[10], OldBrowser));
+            Assert.Contains("Error:INVALIDEXT", site.PostFile("Default.aspx", "", form, "Uploader1$File", "a.exe", new byte[10], OldBrowser));
         }
     }
 }
