@@ -148,11 +148,11 @@ namespace GartaTra
             this._isCustom = (bool)states[2];
 
             // If the stored file has vanished between requests, the item removes itself from the
-            // grid and the count is updated.
+            // grid and the count is updated, once the load is complete: removing it now would
+            // shift the items whose state is still to be loaded.
             if (!this.InitProperties())// verify file exists after postback
             {
-                this.Owner.ItemsGrid.Controls.Remove(this);
-                this.Owner.UpdateItemCount();
+                this.Page.LoadComplete += delegate { this.RemoveFromList(); };
                 return;
             }
         }
@@ -489,6 +489,15 @@ namespace GartaTra
             this.Controls.Add(this._tplhost);
 
             tpl.InstantiateIn(this._tplhost);
+        }
+        /// <summary>
+        /// The remove and action links are made in Render; asking for a postback reference here
+        /// first makes Mono's page write the __EVENTTARGET fields that __doPostBack fills in.
+        /// </summary>
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            if (this.Page != null) this.Page.ClientScript.GetPostBackEventReference(this, "REMOVE");
         }
         protected override void Render(HtmlTextWriter writer)
         {
