@@ -11,7 +11,8 @@ namespace GartaTra.Tests
     {
         public const string Chrome = "Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0 Safari/537.36";
 
-        public static SiteHost Start()
+        // provider: the type named by appSettings GartaTra.AjaxUploader.Provider in the site's web.config, or null for none.
+        public static SiteHost Start(string provider = null)
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             string example = Path.GetFullPath(Path.Combine(bin, "../../../../example"));
@@ -21,6 +22,9 @@ namespace GartaTra.Tests
                 File.Copy(file, Path.Combine(site, Path.GetFileName(file)));
             foreach (string file in Directory.GetFiles(Path.Combine(bin, "../../../site")))
                 File.Copy(file, Path.Combine(site, Path.GetFileName(file)));
+            if (provider != null)
+                File.WriteAllText(Path.Combine(site, "web.config"), File.ReadAllText(Path.Combine(site, "web.config")).Replace("<system.web>",
+                    "<appSettings><add key=\"GartaTra.AjaxUploader.Provider\" value=\"" + provider + "\" /></appSettings><system.web>"));
             foreach (string dll in new string[] { "GartaTra.dll", "GartaTra.Tests.dll" })
                 File.Copy(Path.Combine(bin, dll), Path.Combine(site, "bin", dll));
             return (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site);
@@ -34,6 +38,12 @@ namespace GartaTra.Tests
         public string Root
         {
             get { return HttpRuntime.AppDomainAppPath; }
+        }
+
+        // The uploader's temp folder: the system temp path, which the library maps under the site as it begins with '/'.
+        public string TempDirectory
+        {
+            get { return Path.Combine(Root, Path.GetTempPath().Trim('/'), "AjaxUploaderTemp"); }
         }
 
         public string Get(string page, string query, string userAgent)
