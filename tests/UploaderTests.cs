@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Threading;
 using System.Text.RegularExpressions;
 using System.Web;
 using Xunit;
@@ -74,6 +77,29 @@ namespace GartaTra.Tests
             string form = "__VIEWSTATE=" + Hidden(page, "__VIEWSTATE") + "&Uploader1=Upload";
             Assert.Contains("no valid license", site.PostFile("Default.aspx", "", form, "Uploader1$File", "a.txt", new byte[10], OldBrowser));
             Assert.Contains("Error:INVALIDEXT", site.PostFile("Default.aspx", "", form, "Uploader1$File", "a.exe", new byte[10], OldBrowser));
+        }
+
+        // The client script in headless chromium, on the site served by its host (the site's copy of example/start).
+        [Fact]
+        public void ScriptShowsTheMessagesOfRefusedFilesOnThePage()
+        {
+            Process server = Process.Start(new ProcessStartInfo(Path.Combine(site.Root, "start")) { UseShellExecute = false });
+            try
+            {
+                for (int i = 0; ; i++)
+                    try { new WebClient().DownloadString("http://127.0.0.1:8080/Validating.aspx"); break; }
+                    catch (WebException) { if (i == 120) throw; Thread.Sleep(500); }
+                Process chromium = Process.Start(new ProcessStartInfo("chromium", "--headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync --log-level=3"
+                    + " --user-data-dir=" + Path.Combine(site.Root, "chromium") + " --virtual-time-budget=20000 --dump-dom http://127.0.0.1:8080/Validating.aspx") { UseShellExecute = false, RedirectStandardOutput = true });
+                string[] shown = Regex.Match(chromium.StandardOutput.ReadToEnd(), "<pre id=\"shown\">([^<]*)</pre>").Groups[1].Value.Split(new string[] { "----" }, StringSplitOptions.None);
+                Assert.Contains("bad.exe: this file type is not supported.", shown[0]);
+                Assert.Contains("FileValidating refused a.txt", shown[1]);
+            }
+            finally
+            {
+                Process.Start("nginx", "-p /tmp/gartatra-nginx -c " + Path.Combine(site.Root, "nginx.conf") + " -s stop").WaitForExit();
+                server.WaitForExit();
+            }
         }
     }
 }

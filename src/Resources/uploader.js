@@ -35,10 +35,10 @@
 			if (attr("InputboxCSSText")) button.style.cssText = attr("InputboxCSSText");
 			img.parentNode.insertBefore(button, img.nextSibling);
 		}
-		if (!progressText) {
-			progressText = document.createElement("span");
-			button.parentNode.insertBefore(progressText, button.nextSibling);
-		}
+		// Refusal messages go beside the button: a rendered progress text is hidden with its panel between uploads.
+		var message = document.createElement("span");
+		button.parentNode.insertBefore(message, button.nextSibling);
+		if (!progressText) progressText = message;
 		if (attr("ShowProgressBar") == "1") {
 			bar = document.createElement("div");
 			bar.style.cssText = "width:0;height:" + (attr("BarHeight") || "20") + "px;background:" + (attr("ProgressBarColor") || "#4b8df8");
@@ -83,10 +83,11 @@
 			});
 		}
 
-		function show(text) {
-			progressText.innerHTML = "";
-			progressText.appendChild(document.createTextNode(text));
-			progressText.style.display = "";
+		function show(text, target) {
+			target = target || progressText;
+			target.innerHTML = "";
+			target.appendChild(document.createTextNode(text));
+			target.style.display = "";
 			if (queuePanel) queuePanel.appendChild(document.createTextNode(text + "\n"));
 		}
 		function showProgress(uploading) {
@@ -110,7 +111,7 @@
 		this.addFiles = function (files) {
 			for (var i = 0; i < files.length; i++) {
 				var error = self.check(files[i]);
-				if (error) show(error);
+				if (error) show(error, message);
 				else queue.push(files[i]);
 			}
 			if (!manualStart) {
@@ -187,10 +188,10 @@
 			if (parts[1] == "TOOLARGE") error = format(attr("FileTooLargeMsg"), [current.file.name, parts[2], maxSizeKB + " KB"]);
 			else if (parts[1] == "INVALIDEXT" || parts[1] == "INVALIDREGEXP")
 				error = format(attr("FileTypeNotSupportMsg") || "{0}: this file type is not supported.", [current.file.name, attr("Extensions")]);
-			show(error);
+			show(error, message);
 		};
 		this.UploadNoFile = function (id) {
-			show("No file was uploaded.");
+			show("No file was uploaded.", message);
 		};
 	}
 
