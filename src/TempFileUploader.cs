@@ -254,6 +254,8 @@ partial class TempFileUploader:IDisposable
         while (true)
         {
             int next_pos = Array.IndexOf(read_buffer, (byte)0xA, cur_pos, read_total - cur_pos);               
+            if (next_pos == -1)
+                throw new Exception("file not found!");
             string nextline = encoding.GetString(read_buffer, cur_pos, next_pos - cur_pos + 1).Trim();
             cur_pos = next_pos + 1;
 

@@ -147,12 +147,12 @@ internal class UploadHelper {
 		if( val == null ) {
 			string rawUrl = context.Request.ServerVariables["HTTP_X_REWRITE_URL"];
 			if( !IsNullOrEmpty(rawUrl) ) {
-				int n = rawUrl.IndexOf('/');
+				int n = rawUrl.IndexOf('?');
 				if( n != -1 ) {
 					string[] pps = rawUrl.Substring( n + 1 ).Split('&');
 					string filter = name + "=";
 					foreach( string s in pps ) {
-						if( s.StartsWith(filter.ToLower()) ) {
+						if( s.ToLower().StartsWith(filter.ToLower()) ) {
 							val = s.Substring(filter.Length);
 							val = System.Web.HttpUtility.UrlDecode(val);
 						}
@@ -377,7 +377,7 @@ internal class UploadHelper {
 		if (size < 1024) {
 			return size+"Bytes";
 		}
-		size = Math.Round( size / 1024);
+		size = Math.Round( size / 1024, 1);
 		if( size  < 100 ) {
 			return size.ToString("##0.0") + "KB";
 		}
@@ -385,7 +385,7 @@ internal class UploadHelper {
 			return size.ToString("#,##0") + "KB";
 		}
 
-		size = Math.Round(size / 1024);
+		size = Math.Round(size / 1024, 1);
 		if (size < 100) {
 			return size.ToString("##0.0") + "MB";
 		}

@@ -136,7 +136,9 @@ internal class UploadStateToken {
 			
 			string securityKey = UploadHelper.AppSettings["GartaTra.AjaxUploader.SecurityKey"];
 			if( UploadHelper.IsNullOrEmpty(securityKey) ) {
-				securityKey = "YOUR-DEFAULT-SECURITY-KEY";
+				byte[] random = new byte[32];
+				new RNGCryptoServiceProvider().GetBytes(random);
+				securityKey = Convert.ToBase64String(random);
 			} 
 
 			m_hashSecurityKey = FormsAuthentication.HashPasswordForStoringInConfigFile(securityKey,"SHA1");

@@ -223,7 +223,7 @@ using GartaTra;
 						string namePrefix=name+"=";
 						foreach(string arg in allArgs)
 						{
-							if(arg.StartsWith(namePrefix.ToLower()))
+							if(arg.ToLower().StartsWith(namePrefix.ToLower()))
 							{
 								value=arg.Substring(namePrefix.Length);
 								value=HttpUtility.UrlDecode(value);
@@ -530,7 +530,7 @@ using GartaTra;
 				return size.ToString() + "Bytes";
 			}
 
-			size=System.Math.Round(size/1024);
+			size=System.Math.Round(size/1024,1);
 			if(size<100)
 			{
 				return size.ToString("##0.0") + "KB";
@@ -540,7 +540,7 @@ using GartaTra;
 				return size.ToString("#,##0") + "KB";
 			}
 
-			size=System.Math.Round(size/1024);
+			size=System.Math.Round(size/1024,1);
 			if(size<100)
 			{
 				return size.ToString("##0.0") + "MB";
@@ -879,7 +879,11 @@ using GartaTra;
 			{
 				string secretKey=UploaderUtilities.AppSettings["GartaTra.AjaxUploader.SecurityKey"];
 				if(UploaderUtilities.IsNullOrEmpty(secretKey))
-					secretKey="AjaxUploader-SecurityKey-HashPasswordForStoringInConfigFile";
+				{
+					byte[] random=new byte[32];
+					new RNGCryptoServiceProvider().GetBytes(random);
+					secretKey=Convert.ToBase64String(random);
+				}
 				
 
 				_KeyForProtect=FormsAuthentication.HashPasswordForStoringInConfigFile(secretKey,"SHA1");

@@ -51,8 +51,9 @@ namespace GartaTra.Tests
             return Process("GET", page, query, null, null, userAgent);
         }
 
-        // A multipart/form-data post of the given form fields and one file, as a browser sends it.
-        public string PostFile(string page, string query, string form, string field, string fileName, byte[] data, string userAgent)
+        // A multipart/form-data post of the given form fields and one file, as a browser sends it;
+        // rewriteUrl: the X-Rewrite-URL header of a server that rewrote the request's URL, or null.
+        public string PostFile(string page, string query, string form, string field, string fileName, byte[] data, string userAgent, string rewriteUrl = null)
         {
             string boundary = "----gartatra" + Guid.NewGuid().ToString("N");
             StringBuilder head = new StringBuilder();
@@ -70,7 +71,7 @@ namespace GartaTra.Tests
                 body.Write(data, 0, data.Length);
             bytes = Encoding.UTF8.GetBytes((field != null ? "\r\n" : "") + "--" + boundary + "--\r\n");
             body.Write(bytes, 0, bytes.Length);
-            return Process("POST", page, query, "multipart/form-data; boundary=" + boundary, body.ToArray(), userAgent);
+            return Process("POST", page, query, "multipart/form-data; boundary=" + boundary, body.ToArray(), userAgent, rewriteUrl);
         }
 
         public string PostForm(string page, string query, string form, string userAgent)
@@ -78,16 +79,17 @@ namespace GartaTra.Tests
             return Process("POST", page, query, "application/x-www-form-urlencoded", Encoding.UTF8.GetBytes(form), userAgent);
         }
 
-        public string Process(string method, string page, string query, string contentType, byte[] body, string userAgent)
+        public string Process(string method, string page, string query, string contentType, byte[] body, string userAgent, string rewriteUrl = null)
         {
             StringWriter output = new StringWriter();
-            HttpRuntime.ProcessRequest(new Request(method, page, query, contentType, body, userAgent, output));
+            HttpRuntime.ProcessRequest(new Request(method, page, query, contentType, body, userAgent, output) { rewriteUrl = rewriteUrl });
             return output.ToString();
         }
 
         class Request : SimpleWorkerRequest
         {
             string method, contentType, userAgent;
+            internal string rewriteUrl;
             byte[] body;
 
             public Request(string method, string page, string query, string contentType, byte[] body, string userAgent, TextWriter output)
@@ -106,6 +108,7 @@ namespace GartaTra.Tests
             public override int GetPreloadedEntityBodyLength() { return body.Length; }
             public override int ReadEntityBody(byte[] buffer, int size) { return 0; }
             public override string GetRemoteAddress() { return "127.0.0.1"; }
+            public override string[][] GetUnknownRequestHeaders() { return rewriteUrl == null ? null : new string[][] { new string[] { "X-Rewrite-URL", rewriteUrl } }; }
 
             public override string GetKnownRequestHeader(int index)
             {

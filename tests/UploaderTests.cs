@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Hosting;
 using System.Text.RegularExpressions;
 using System.Web;
 using Xunit;
@@ -53,9 +55,49 @@ namespace GartaTra.Tests
         }
 
         [Fact]
+        public void ModuleUploadReadsItsParametersFromTheRewrittenUrl()
+        {
+            string reply = site.PostFile("Default.aspx", "", "", "file", "a.txt", new byte[10], SiteHost.Chrome,
+                "/upload/Default.aspx?UseUploadModule=Dynamic&_Namespace=GartaTra&_UploadControlID=Uploader1&_UploadID=rw");
+            Assert.Contains("UploadOK('rw'", reply);
+        }
+
+        [Fact]
+        public void StreamedBodyWithoutLinesFailsInsteadOfHanging()
+        {
+            Request request = new Request(new byte[300]);
+            Task<Exception> parse = Task.Run(() => Record.Exception(() =>
+            {
+                string fileName, fileType;
+                TempFileUploader.ParseFile(new HttpContext(request), request, new MemoryStream(), out fileName, out fileType);
+            }));
+            Assert.True(parse.Wait(10000), "ParseFile does not return");
+            Assert.Equal("file not found!", parse.Result.Message);
+        }
+
+        // A multipart request as the module streams it: the body is read through the worker request.
+        class Request : SimpleWorkerRequest
+        {
+            byte[] body;
+
+            public Request(byte[] body) : base("Default.aspx", "", new StringWriter()) { this.body = body; }
+
+            public override byte[] GetPreloadedEntityBody() { return body; }
+            public override int ReadEntityBody(byte[] buffer, int size) { return 0; }
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                if (index == HeaderContentType) return "multipart/form-data; boundary=xyz";
+                if (index == HeaderContentLength) return body.Length.ToString();
+                return base.GetKnownRequestHeader(index);
+            }
+        }
+
+        [Fact]
         public void FileValidatingRunsWhereTheUploadIsValidated()
         {
             Assert.Contains("UploadError('v','FileValidating refused a.txt'", Upload("Validating.aspx", "v", "a.txt", 10));
+            Assert.Contains("UploadError('dbg','FileValidating refused a.txt'", Upload("Validating.aspx", "dbg&_UploaderDebugMode=1", "a.txt", 10));
         }
 
         [Fact]

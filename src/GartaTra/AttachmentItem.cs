@@ -39,7 +39,7 @@ namespace GartaTra
         /// Render formats this with the file name, the custom mark, the size string and the guid,
         /// in that order, as arguments {0} to {3}.
         /// </summary>
-        internal string ItemTextFormat = "{0} ({1})";
+        internal string ItemTextFormat = "{0} ({2})";
         internal string CustomMarkText = "*";
 
         protected internal AttachmentItem(UploadAttachments parent)

@@ -118,7 +118,7 @@ namespace GartaTra
 				}
 				else
 				{
-					string[] strs=value.Split(new char[]{',',';','|'});
+					string[] strs=value.Replace(" ","").Split(new char[]{',',';','|'});
 					StringBuilder sb=new StringBuilder();
 					foreach(string str in strs)
 					{
@@ -333,7 +333,7 @@ namespace GartaTra
                     {//.docx形式
                         return null;
                     }
-                    break;
+                    return "invalid";
                 #endregion
                 case "application/pdf"://.pdf
                     return ByteCompare(provider, fileguid, 0, StrToData("%PDF-"));
@@ -621,6 +621,7 @@ namespace GartaTra
 		}
 		private byte[] HexToData(string str)
 		{
+			str=str.Replace(" ","");
 			int len=str.Length/2;
 			byte[] data=new byte[len];
 			for(int i=0;i<len;i++)

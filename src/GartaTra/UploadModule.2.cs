@@ -119,11 +119,11 @@ namespace GartaTra
 		internal static void ReportException(HttpContext context,Exception exp,string fileLengthForAddon)
 		{
 			string s = exp.Message;
-			if (!UploadHelper.IsNullOrEmpty(UploadHelper.GetUploadParam(context, "_UploaderDebugMode")))
+			if (stShowStackTrace == "True" && !UploadHelper.IsNullOrEmpty(UploadHelper.GetUploadParam(context, "_UploaderDebugMode")))
 			{
 				s = exp.ToString();
 			}
-			if (stShowStackTrace == "True")
+			else if (stShowStackTrace == "True")
 			{
 				s = exp.Message + "\r\nStackTrace:\r\n" + exp.StackTrace;
 			}

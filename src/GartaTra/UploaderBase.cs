@@ -772,7 +772,7 @@ namespace GartaTra
         /// attribute carries.
         /// </summary>
         [Category("Appearance")]
-        [DefaultValue(ProgressBarType.Continuous)]
+        [DefaultValue(ProgressBarType.Modern)]
         public ProgressBarType ProgressBarStyle
         {
             get

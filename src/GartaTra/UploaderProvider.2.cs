@@ -39,13 +39,6 @@ namespace GartaTra
 				ret = new DefaultUploaderProvider();
                 
 			}
-            if (enableimpersonate)
-            {
-                // The identity is taken before Init so that Init, and all later file work, runs as
-                // it; Dispose reverts it.
-                ret.impersonateContext = Impersonation.Impersonate();
-            }
-
 			// With no uploader given, the temp directory comes from the posted ContextValue token,
 			// falling back to "~/UploaderTemp".
 			if (uploader == null)
@@ -62,6 +55,13 @@ namespace GartaTra
 				uploader = du;
 			}
             
+            if (enableimpersonate)
+            {
+                // The identity is taken before Init so that Init, and all later file work, runs as
+                // it; Dispose reverts it.
+                ret.impersonateContext = Impersonation.Impersonate();
+            }
+
 			if (ret.impersonateContext != null)
 			{
                 try
@@ -182,6 +182,7 @@ namespace GartaTra
 			if (!this.SupportFS)
 			{
 				CopyTo(fileguid, newpath);
+				Delete(fileguid);
 				return;
 			}
 			// File.Move throws if newpath already exists, unlike CopyTo which overwrites.

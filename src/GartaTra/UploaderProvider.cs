@@ -29,11 +29,11 @@ namespace GartaTra
         /// </summary>
         public virtual void MoveTo(Guid fileguid, string newpath)
         {
-            // With no file-system path there is nothing to move, so the data is copied and the
-            // stored upload stays where it is.
+            // With no file-system path the data is copied and the stored upload deleted.
             if (!this.SupportFS)
             {
                 this.CopyTo(fileguid, newpath);
+                this.Delete(fileguid);
                 return;
             }
             // File.Move throws if a file already exists at newpath, whereas the CopyTo path
@@ -104,12 +104,6 @@ namespace GartaTra
             {
                 initProvider = new DefaultUploaderProvider();
             }
-            if (needImp)
-            {
-                // The scope is started before Init so that Init runs under it. The provider owns
-                // the scope and releases it in Dispose.
-                initProvider.impersonateUser = ImpersonationScope.Impersonate();
-            }
             if (uploader == null)
             {
 
@@ -122,6 +116,12 @@ namespace GartaTra
                     us.LoadUploaderSecurity(postContext, context);
                 }
                 uploader = us;
+            }
+            if (needImp)
+            {
+                // The scope is started before Init so that Init runs under it. The provider owns
+                // the scope and releases it in Dispose.
+                initProvider.impersonateUser = ImpersonationScope.Impersonate();
             }
             if (initProvider.impersonateUser == null)
             {

@@ -75,7 +75,7 @@ namespace GartaTra
 				}
 				else
 				{
-					string[] arrParams = value.Split(new char[] {',', ';', '|'});
+					string[] arrParams = value.Replace(" ", "").Split(new char[] {',', ';', '|'});
 					StringBuilder sb = new StringBuilder();
 					foreach(string s in arrParams)
 					{
