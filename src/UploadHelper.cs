@@ -35,18 +35,18 @@ internal class UploadHelper {
 		Thread.Sleep(10);
 
 		
-		string sAdvSimilater = AppSettings["GartaTra.AjaxUploader.WaitFor" + action.ToString()];
-		if(IsNullOrEmpty(sAdvSimilater) )
+		string waitSetting = AppSettings["GartaTra.AjaxUploader.WaitFor" + action.ToString()];
+		if(IsNullOrEmpty(waitSetting) )
 			return;
 
-		int advsimilidle ;
+		int waitMilliseconds ;
 		try {
-			advsimilidle = int.Parse(sAdvSimilater);
+			waitMilliseconds = int.Parse(waitSetting);
 		} catch {
 			return;
 		}
-		if( advsimilidle < 1 ) return;
-		Thread.Sleep( advsimilidle );
+		if( waitMilliseconds < 1 ) return;
+		Thread.Sleep( waitMilliseconds );
 
 	}
 
