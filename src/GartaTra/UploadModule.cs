@@ -543,13 +543,13 @@ namespace GartaTra
 		{
 			string key = GetStreamKey(context);
 			object obj = null;
-			UploadStatus x = null;
+			UploadStatus status = null;
 			if (obj == null)
 			{
 				obj = streamStates[key];
 				if (obj != null)
 				{
-					x = (UploadStatus)obj;
+					status = (UploadStatus)obj;
 				}
 			}
 			if (obj == null)
@@ -557,7 +557,7 @@ namespace GartaTra
 				obj = HttpRuntime.Cache[key];
 				if (obj != null)
 				{
-					x = (UploadStatus)obj;
+					status = (UploadStatus)obj;
 				}
 			}
 			if(obj == null)
@@ -568,22 +568,22 @@ namespace GartaTra
 			{
 				context.Response.Write("JSON:{");
 				context.Response.Write("ContentLength:");
-				context.Response.Write(x.ContentLength);
+				context.Response.Write(status.ContentLength);
 				context.Response.Write(",");
 				context.Response.Write("UploadedLength:");
-				context.Response.Write(x.UploadedLength);
+				context.Response.Write(status.UploadedLength);
 				context.Response.Write(",");
 				context.Response.Write("Finish:");
-				context.Response.Write(x.Finish?"true":"false");
+				context.Response.Write(status.Finish?"true":"false");
 				context.Response.Write(",");
 				context.Response.Write("Disconnect:");
-				context.Response.Write(x.Disconnect ? "true" : "false");
+				context.Response.Write(status.Disconnect ? "true" : "false");
 				context.Response.Write(",");
 				context.Response.Write("Intercept:");
-				context.Response.Write(x.Intercept ? "true" : "false");
+				context.Response.Write(status.Intercept ? "true" : "false");
 				context.Response.Write(",");
 				context.Response.Write("Error:");
-				context.Response.Write(x.Error == null ? "null" : ("'" + UploadHelper.JSEncode(x.Error) + "'"));
+				context.Response.Write(status.Error == null ? "null" : ("'" + UploadHelper.JSEncode(status.Error) + "'"));
 				context.Response.Write(",");
 
 				context.Response.Write("$:0}");
@@ -593,8 +593,8 @@ namespace GartaTra
 
 		public static bool HandleAddonUpload(HttpContext context)
 		{
-			string fileLength = UploadHelper.GetUploadParam(context, "_Addon");
-			if (UploadHelper.IsNullOrEmpty(fileLength))
+			string addon = UploadHelper.GetUploadParam(context, "_Addon");
+			if (UploadHelper.IsNullOrEmpty(addon))
 			{
 				return false;
 			}
@@ -617,12 +617,12 @@ namespace GartaTra
 				return true;
 			}
 
-			if (fileLength == "upload")
+			if (addon == "upload")
 			{
-				return HandleAddon2(context, uploadGuid);
+				return HandleAddonUploadForward(context, uploadGuid);
 			}
 
-			if (fileLength == "xhttp")
+			if (addon == "xhttp")
 			{
 				return HandleXHttpAddon(context, uploadGuid);
 			}
@@ -696,7 +696,7 @@ namespace GartaTra
 			return true;
 		}
 
-		private static bool HandleAddon2(HttpContext context,Guid uploadGuid)
+		private static bool HandleAddonUploadForward(HttpContext context,Guid uploadGuid)
 		{
 			if (UploadHelper.GetUploadParam(context, "_GetAddonInfo") == "size")
 			{
