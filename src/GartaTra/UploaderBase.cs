@@ -141,13 +141,13 @@ namespace GartaTra
 
             // Impersonation stays on unless the app setting is exactly "False"; the comparison is
             // case-sensitive.
-            bool bimpersonate = true;
+            bool impersonate = true;
             if (UploadHelper.AppSettings["GartaTra.AjaxUploader.ImpersonateControl"] == "False")
             {
-                bimpersonate = false;
+                impersonate = false;
             }
 
-            uploaderProvider = UploaderProvider.CreateProvider(Context,this,bimpersonate);
+            uploaderProvider = UploaderProvider.CreateProvider(Context,this,impersonate);
             UploadModule.RegisterProvider(Context, uploaderProvider);
 
             return uploaderProvider;
@@ -801,8 +801,7 @@ namespace GartaTra
         {
             string script = "this.style.display=&quot;none&quot; ; ";
 
-            string script2 = GetAjaxUploaderInitializeScript();
-            return script + script2;
+            return script + GetAjaxUploaderInitializeScript();
         }
         private string GetAjaxUploaderInitializeScript()
         {
@@ -1142,12 +1141,12 @@ namespace GartaTra
 
                 if (Context != null && Context.User != null)
                 {
-                    string Authorization = Context.Request.Headers["Authorization"];
-                    if (Authorization != null)
+                    string authorization = Context.Request.Headers["Authorization"];
+                    if (authorization != null)
                     {
                         // The client is told when the request used NTLM or Negotiate
                         // authentication.
-                        if (Authorization.StartsWith("NTLM") || Authorization.StartsWith("Negotiate"))
+                        if (authorization.StartsWith("NTLM") || authorization.StartsWith("Negotiate"))
                         {
                             writer.AddAttribute("ForNTLM", "1");
                         }
@@ -1450,16 +1449,16 @@ namespace GartaTra
                 }
             }
 
-            string FlashUploadPage = this.FlashUploadPage;
-            if (UploadHelper.IsNullOrEmpty(FlashUploadPage))
+            string flashUploadPage = this.FlashUploadPage;
+            if (UploadHelper.IsNullOrEmpty(flashUploadPage))
             {
-                FlashUploadPage = UploadHelper.AppSettings["GartaTra.AjaxUploader.FlashUploadPage"];
+                flashUploadPage = UploadHelper.AppSettings["GartaTra.AjaxUploader.FlashUploadPage"];
             }
             // A flash upload page, whether from the property or from config, also forces the
             // NoFlash option to "false".
-            if (!UploadHelper.IsNullOrEmpty(FlashUploadPage))
+            if (!UploadHelper.IsNullOrEmpty(flashUploadPage))
             {
-                this.FlashUploadPage = FlashUploadPage;
+                this.FlashUploadPage = flashUploadPage;
                 SetAdvancedOption(UploaderAdvancedOption.NoFlash, "false");
             }
             // Subscribing to LoadComplete and PreRender gives CheckPostBackData extra chances to
@@ -1547,17 +1546,17 @@ namespace GartaTra
             }
 
             // When present, this posted name takes the place of the file name sent with the file.
-            string sessionid = Context.Request.Form["_AjaxUploaderFileName_"];
+            string formFileName = Context.Request.Form["_AjaxUploaderFileName_"];
 
             // "verify" checks a file the add-on has already stored under _AddonGuid. Every other
             // request carries the file itself.
             if (UploadHelper.GetUploadParam(Context,"_Addon")=="verify")
             {
-                VerifyUploadModuleUploadData(sessionid);
+                VerifyUploadModuleUploadData(formFileName);
             }
             else
             {
-                ProcessUploadRequest(sessionid);
+                ProcessUploadRequest(formFileName);
             }
         }
 
@@ -1568,7 +1567,7 @@ namespace GartaTra
         /// upload module streamed to disk and left in Context.Items under the TempFileUploader
         /// type. If neither is present it reports an error and ends the response.
         /// </summary>
-        void ProcessUploadRequest(string sessionid)
+        void ProcessUploadRequest(string formFileName)
         {
             int contentLength = 0;
             string filename = null;
@@ -1623,9 +1622,9 @@ namespace GartaTra
                 }
             }
 
-            // An empty sessionid keeps the posted file name.
-            if (!UploadHelper.IsNullOrEmpty(sessionid))
-                filename = UploadHelper.GetFileName(sessionid);
+            // An empty formFileName keeps the posted file name.
+            if (!UploadHelper.IsNullOrEmpty(formFileName))
+                filename = UploadHelper.GetFileName(formFileName);
 
             UploaderEventArgs data;
             try
@@ -1697,8 +1696,8 @@ namespace GartaTra
             {
                 int filelength;
                 string savefilename;
-                bool isValida;
-                if (!up.GetInfo(addonguid, out savefilename, out filelength,out isValida))
+                bool isValidated;
+                if (!up.GetInfo(addonguid, out savefilename, out filelength,out isValidated))
                 {
                     // The provider has nothing for this GUID. A zero-length file is expected when
                     // the client flags _AddonEmpty, so an empty entry is stored for it. Otherwise
@@ -1709,7 +1708,7 @@ namespace GartaTra
                         savefilename = UploadHelper.GetUploadParam(Context, "_AddonFileName");
                         savefilename = UploadHelper.GetFileName(savefilename);
                         filelength = 0;
-                        isValida = false;
+                        isValidated = false;
                         up.Save(addonguid, savefilename, new MemoryStream());
                     }
                     else
@@ -1937,13 +1936,13 @@ namespace GartaTra
         /// reached from Page.LoadComplete, Page.PreRender and OnPreRender, and the _RaisedBy guard
         /// lets only the first call do any work.
         /// </summary>
-        void CheckPostBackData(string viewstate_RaisedBy)
+        void CheckPostBackData(string raisedBy)
         {
             //Return directly if the event raied!
             if (_RaisedBy != null)
                 return;
 
-            _RaisedBy = viewstate_RaisedBy;
+            _RaisedBy = raisedBy;
 
             if (!IsBrowserSupportUploadScript)
             {
@@ -2331,22 +2330,22 @@ namespace GartaTra
             return GetUploadedFileInternal(guid, true);
         }
         /// <summary>
-        /// Returns null when the GUID is unknown. With valued set it also throws for a stored file
+        /// Returns null when the GUID is unknown. With mustValidated set it also throws for a stored file
         /// that has not passed validation.
         /// </summary>
-        internal MvcUploadFile GetUploadedFileInternal(Guid guid,bool valued)
+        internal MvcUploadFile GetUploadedFileInternal(Guid guid,bool mustValidated)
         {
             string filename;
             int filelength;
-            bool isvalue;
-            if (!GetUploaderProvider().GetInfo(guid, out filename, out filelength,out isvalue))
+            bool isValidated;
+            if (!GetUploaderProvider().GetInfo(guid, out filename, out filelength,out isValidated))
             {
                 return null;
             }
-            if (valued)
+            if (mustValidated)
             {
                 UploadHelper.CheckLicense(Context);
-                if (!isvalue)
+                if (!isValidated)
                 {
                     throw new Exception("This file is not validated!");
                 }
