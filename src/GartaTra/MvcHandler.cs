@@ -67,11 +67,11 @@ namespace GartaTra
                     this._ValidatingFile = this._Uploader.GetValidatingFile();
                     this.OnFileUploaded(this._ValidatingFile);
                 }
-                catch (Exception ero)
+                catch (Exception ex)
                 {
                     // The exception message goes to the client as the rejection reason, along with
                     // any data set through SetServerData.
-                    this._Uploader.WriteValidationError(ero.Message, this._ServerData);
+                    this._Uploader.WriteValidationError(ex.Message, this._ServerData);
                     return;                   
                 }
                 this._Uploader.WriteValidationOK(this._ServerData);               

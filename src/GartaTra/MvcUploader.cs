@@ -38,7 +38,7 @@ namespace GartaTra
         /// Every entry here is written by Render as an attribute on the loader image, so a key
         /// added here becomes client markup. Null values are skipped.
         /// </summary>
-        Hashtable _Propetys = new Hashtable();
+        Hashtable _Attributes = new Hashtable();
 
         string _Name = "AjaxUploaderFiles";
 
@@ -74,7 +74,7 @@ namespace GartaTra
 
         bool _IsNormalUploadRequest = false;
 
-        bool _IsAddonMode = false;
+        bool _IsRegularRequest = false;
 
         bool _EnableMimetypeChecking = true;
         /// <summary>
@@ -152,12 +152,12 @@ namespace GartaTra
         {
             // Returns null for a key that was never set. The int and enum properties below rely on
             // that to pick their defaults.
-            return (string)_Propetys[name];
+            return (string)_Attributes[name];
         }
         [EditorBrowsable(EditorBrowsableState.Never)]
         public void SetAttribute(string name, string value)
         {
-            _Propetys[name] = value;
+            _Attributes[name] = value;
         }
 
         protected void SetAdvancedOption(string name, string value)
@@ -1043,17 +1043,17 @@ namespace GartaTra
             // The quotes are pre-encoded because this text goes inside a single-quoted onload
             // attribute that Render writes without encoding it again.
             string on_load = "this.style.display=&quot;none&quot; ; ";
-            on_load += GetImageOnLoadScript2();
+            on_load += GetAjaxUploaderInitializeScript();
             return on_load;
         }
 
-        private string GetImageOnLoadScript2()
+        private string GetAjaxUploaderInitializeScript()
         {
-            string u = this.ResourceHandler + "?type=script&amp;_ver=" ;
+            string scriptUrl = this.ResourceHandler + "?type=script&amp;_ver=" ;
             // If the initializer is not loaded yet, the script is fetched with XMLHttpRequest and
             // evaluated, then the image is initialized by id. After HTML encoding, single quotes
             // still have to become &#39; because the attribute value is delimited by '.
-            return HttpUtility.HtmlEncode("if(window.GartaTra_AjaxUploader_Initialize){window.GartaTra_AjaxUploader_Initialize(this.id)}else{var imgid=this.id;var xh=window.XMLHttpRequest?new XMLHttpRequest():new ActiveXObject('Microsoft.XMLHttp');xh.open('GET','" + u + "',true);xh.onreadystatechange=function(){if(xh.readyState==4){eval(xh.responseText);GartaTra_AjaxUploader_Initialize(imgid);}};xh.send('');}").Replace("'", "&#39;");
+            return HttpUtility.HtmlEncode("if(window.GartaTra_AjaxUploader_Initialize){window.GartaTra_AjaxUploader_Initialize(this.id)}else{var imgid=this.id;var xh=window.XMLHttpRequest?new XMLHttpRequest():new ActiveXObject('Microsoft.XMLHttp');xh.open('GET','" + scriptUrl + "',true);xh.onreadystatechange=function(){if(xh.readyState==4){eval(xh.responseText);GartaTra_AjaxUploader_Initialize(imgid);}};xh.send('');}").Replace("'", "&#39;");
         }      
 
 
@@ -1119,9 +1119,9 @@ namespace GartaTra
                 writer.Write(" UploadModuleNotInstall='1'");
             }
 
-            foreach (string name in _Propetys.Keys)
+            foreach (string name in _Attributes.Keys)
             {
-                string value = (string)_Propetys[name];
+                string value = (string)_Attributes[name];
                 if (value != null)
                 {
                     writer.Write(" ");
@@ -1248,16 +1248,16 @@ namespace GartaTra
             {
                 this._IsValidationRequest = true;
 
-                this._IsAddonMode = UploadHelper.IsNullOrEmpty(QueryString["_Addon"]);
+                this._IsRegularRequest = UploadHelper.IsNullOrEmpty(QueryString["_Addon"]);
             }
 
             try
             {
                 if (this._IsNormalUploadRequest)
                 {
-                    this.HandleAdddonRequest();
+                    this.HandleAddonRequest();
                 }
-                else if (this._IsAddonMode)
+                else if (this._IsRegularRequest)
                 {
                     this.HandleRegularRequest();
                 }
@@ -1284,10 +1284,10 @@ namespace GartaTra
                 // end the response inside the handlers are not reported as errors.
                 throw;
             }
-            catch (Exception ero)
+            catch (Exception ex)
             {
 
-                UploadModule.ReportException(this.Context, ero, null);
+                UploadModule.ReportException(this.Context, ex, null);
                 // The failure has already been written to the client, so the response is ended
                 // here and the caller's code after PreProcessRequest never runs.
                 this.Context.Response.End();
@@ -1361,7 +1361,7 @@ namespace GartaTra
             }
         }
 
-        private void HandleAdddonRequest()
+        private void HandleAddonRequest()
         {
             // new Guid throws on a missing or malformed _AddonGuid. PreProcessRequest reports that
             // as an error.
@@ -1376,8 +1376,8 @@ namespace GartaTra
             Guid fileGuid = _CurrentFileGuid;
             int length;
             string filename;
-            bool completed;
-            if (!this.GetUploaderProvider().GetInfo(fileGuid, out filename, out length, out completed))
+            bool isValidated;
+            if (!this.GetUploaderProvider().GetInfo(fileGuid, out filename, out length, out isValidated))
             {
                 // An empty file is stored as a zero-length stream so that it can still be
                 // validated and persisted later.
@@ -1392,10 +1392,10 @@ namespace GartaTra
 
                 // An error cached for this GUID takes priority over the generic missing-file
                 // report.
-                string errormessagge = (string)Context.Cache["UploaderError:" + fileGuid.ToString()];
-                if (!UploadHelper.IsNullOrEmpty(errormessagge))
+                string errorMessage = (string)Context.Cache["UploaderError:" + fileGuid.ToString()];
+                if (!UploadHelper.IsNullOrEmpty(errorMessage))
                 {
-                    UploadModule.ReportError(this.Context, errormessagge, null);
+                    UploadModule.ReportError(this.Context, errorMessage, null);
                 }
                 else
                 {
@@ -1495,9 +1495,9 @@ namespace GartaTra
                 // the client gets the error message and no success report is sent.
                 this.GetUploaderProvider().Persist(this._CurrentFileGuid);
             }
-            catch (Exception ero)
+            catch (Exception ex)
             {
-                UploadModule.ReportError(this.Context, ero.Message, serverdata);
+                UploadModule.ReportError(this.Context, ex.Message, serverdata);
                 return;
             }
             UploadModule.ReportSuccess(this.Context, this._CurrentFileGuid, serverdata);
@@ -1528,21 +1528,21 @@ namespace GartaTra
         }
 
         /// <summary>
-        /// In read-only mode the file must already be persisted, and the license check runs.
-        /// Validation requests pass false, because their file is not yet completed.
+        /// With mustValidated the file must already be persisted, and the license check runs.
+        /// Validation requests pass false, because their file is not yet validated.
         /// </summary>
-        internal MvcUploadFile FindUploadedFile(Guid fileGuid, bool readonlymode)
+        internal MvcUploadFile FindUploadedFile(Guid fileGuid, bool mustValidated)
         {
             string filename;
             int length;
-            bool completed;
-            if (!this.GetUploaderProvider().GetInfo(fileGuid, out filename, out length, out completed))
+            bool isValidated;
+            if (!this.GetUploaderProvider().GetInfo(fileGuid, out filename, out length, out isValidated))
                 return null;
 
-            if (readonlymode)
+            if (mustValidated)
             {
                 UploadHelper.CheckLicense(Context);
-                if (!completed)
+                if (!isValidated)
                     throw new Exception("This file is not validated!");
             }
 
