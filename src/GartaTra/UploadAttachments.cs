@@ -909,7 +909,7 @@ namespace GartaTra
         /// <summary>
         /// Adds one uploaded file as an item. The base call has to run first, because it creates
         /// the uploader provider that GetInfo reads next. An item is kept only if the provider
-        /// reports immediate-process mode and SetFile accepts the guid; in any other case the
+        /// still has the file and SetFile accepts the guid; in any other case the
         /// upload adds no row.
         /// </summary>
         protected override void OnFileUploaded(UploaderEventArgs args)
@@ -921,10 +921,10 @@ namespace GartaTra
 
             string filename;
             int filesize;
-            bool completed;
-            bool immeProcessMode = this.GetUploaderProvider().GetInfo(args.FileGuid, out filename, out filesize, out completed);
+            bool persisted;
+            bool exists = this.GetUploaderProvider().GetInfo(args.FileGuid, out filename, out filesize, out persisted);
 
-            if (!immeProcessMode)
+            if (!exists)
                 return;
 
             AttachmentItem item = this.CreateAttachmentItem();
@@ -945,13 +945,13 @@ namespace GartaTra
             finally
             {
                 // Asks the provider again after the AttachmentAdded handlers have run, because a
-                // handler may have moved or discarded the file. If the provider no longer reports
-                // immediate-process mode, the item is taken back out and the count is stored
+                // handler may have moved or discarded the file. If the provider no longer has
+                // the file, the item is taken back out and the count is stored
                 // again. This runs in finally, so it also happens when a handler throws; the
                 // exception still goes on to the caller after the cleanup.
-                immeProcessMode = this.GetUploaderProvider().GetInfo(e.Item.FileGuid, out filename, out filesize, out completed);
+                exists = this.GetUploaderProvider().GetInfo(e.Item.FileGuid, out filename, out filesize, out persisted);
 
-                if (!immeProcessMode)
+                if (!exists)
                 {
                     this.ItemsGrid.Controls.Remove(item);
                     this.UpdateItemCount();
@@ -960,7 +960,7 @@ namespace GartaTra
 
             // The item is data-bound only when it stayed in the grid. A removed item is never
             // bound, so AttachmentDataBound does not fire for it.
-            if (immeProcessMode)
+            if (exists)
                 item.DataBind();
         }
 
