@@ -51,9 +51,9 @@ namespace GartaTra
 
             this._File = file;
 
-            PersistedFileEventArgs ga = new PersistedFileEventArgs(this.File);
+            PersistedFileEventArgs e = new PersistedFileEventArgs(this.File);
 
-            OnFileChanged(ga);
+            OnFileChanged(e);
         }
 
         /// <summary>
@@ -64,26 +64,26 @@ namespace GartaTra
         {
             add
             {
-                PersistedFileEventHandler eh = this.FileChangedEvent;
-                PersistedFileEventHandler eh2;
+                PersistedFileEventHandler handler = this.FileChangedEvent;
+                PersistedFileEventHandler previous;
                 do
                 {
-                    eh2 = eh;
-                    PersistedFileEventHandler eh3 = (PersistedFileEventHandler)Delegate.Combine(eh2, value);
-                    eh = Interlocked.CompareExchange(ref FileChangedEvent, eh3, eh2);
-                } while ((object)eh != (object)eh2);
+                    previous = handler;
+                    PersistedFileEventHandler updated = (PersistedFileEventHandler)Delegate.Combine(previous, value);
+                    handler = Interlocked.CompareExchange(ref FileChangedEvent, updated, previous);
+                } while ((object)handler != (object)previous);
             }
 
             remove
             {
-                PersistedFileEventHandler eh = this.FileChangedEvent;
-                PersistedFileEventHandler eh2;
+                PersistedFileEventHandler handler = this.FileChangedEvent;
+                PersistedFileEventHandler previous;
                 do
                 {
-                    eh2 = eh;
-                    PersistedFileEventHandler eh3 = (PersistedFileEventHandler)Delegate.Remove(eh2, value);
-                    eh = Interlocked.CompareExchange(ref FileChangedEvent, eh3, eh2);
-                } while ((object)eh != (object)eh2);
+                    previous = handler;
+                    PersistedFileEventHandler updated = (PersistedFileEventHandler)Delegate.Remove(previous, value);
+                    handler = Interlocked.CompareExchange(ref FileChangedEvent, updated, previous);
+                } while ((object)handler != (object)previous);
             }
         }
 
