@@ -23,11 +23,11 @@ internal class UploadStateToken {
 
 	static internal  UploadStateToken ParseSecureToken(string base64str) {
 		base64str = FromUrlSafe(base64str);
-		string HASHPWD = GetSecurityKey();
+		string key = GetSecurityKey();
 		
 		byte[] all = Convert.FromBase64String(base64str);
 		byte[] ba;
-		using (HMACSHA256 h = new HMACSHA256(Encoding.UTF8.GetBytes(HASHPWD))) {
+		using (HMACSHA256 h = new HMACSHA256(Encoding.UTF8.GetBytes(key))) {
 			int macLen = h.HashSize / 8;
 			if( all.Length <= macLen ) throw new FormatException("Invalid upload token.");
 			ba = new byte[all.Length - macLen];
@@ -40,16 +40,16 @@ internal class UploadStateToken {
 			if( diff != 0 ) throw new FormatException("Invalid upload token.");
 		}
 
-		return new UploadStateToken(){ TempDirectory = Decrypt( ba , HASHPWD ) };
+		return new UploadStateToken(){ TempDirectory = Decrypt( ba , key ) };
 		
 	}
 	
 	internal string ToSecureToken() {
-		string HASHPWD = GetSecurityKey();
+		string key = GetSecurityKey();
 		
-		byte[] ba = Encrypt( TempDirectory == null ? "" : TempDirectory , HASHPWD);
+		byte[] ba = Encrypt( TempDirectory == null ? "" : TempDirectory , key);
 		byte[] mac;
-		using (HMACSHA256 h = new HMACSHA256(Encoding.UTF8.GetBytes(HASHPWD))) {
+		using (HMACSHA256 h = new HMACSHA256(Encoding.UTF8.GetBytes(key))) {
 			mac = h.ComputeHash(ba);
 		}
 		byte[] all = new byte[mac.Length + ba.Length];
@@ -64,53 +64,53 @@ internal class UploadStateToken {
 		return Encrypt(Encoding.UTF8.GetBytes(strdat), strkey);
 	}
 	public static byte[] Encrypt(byte[] bsdat, string strkey) {
-		MemoryStream ms1 = new MemoryStream();
+		MemoryStream stream = new MemoryStream();
 		using (ICryptoTransform transform = CreateTDES(strkey).CreateEncryptor()) {
-			using (CryptoStream stream2 = new CryptoStream(ms1, transform, CryptoStreamMode.Write)) {
-				stream2.Write(bsdat, 0, bsdat.Length);
-				stream2.FlushFinalBlock();
+			using (CryptoStream cstream = new CryptoStream(stream, transform, CryptoStreamMode.Write)) {
+				cstream.Write(bsdat, 0, bsdat.Length);
+				cstream.FlushFinalBlock();
 			}
 		}
-		return ms1.ToArray();
+		return stream.ToArray();
 	}
 	public static string Decrypt(byte[] srcdat, string strkey) {
-		byte[] buffer3 = new byte[srcdat.Length * 2];
+		byte[] buf = new byte[srcdat.Length * 2];
 		int cnt;
 		using (ICryptoTransform transform = CreateTDES(strkey).CreateDecryptor()) {
-			using (CryptoStream stream2 = new CryptoStream(new MemoryStream(srcdat), transform, CryptoStreamMode.Read)) {
-				cnt = stream2.Read(buffer3, 0, buffer3.Length);
+			using (CryptoStream cstream = new CryptoStream(new MemoryStream(srcdat), transform, CryptoStreamMode.Read)) {
+				cnt = cstream.Read(buf, 0, buf.Length);
 			}
 		}
-		return Encoding.UTF8.GetString(buffer3, 0, cnt);
+		return Encoding.UTF8.GetString(buf, 0, cnt);
 	}
 	public static byte[] DecryptData(byte[] srcdat, string strkey) {
-		byte[] buffer3 = new byte[srcdat.Length * 2];
+		byte[] buf = new byte[srcdat.Length * 2];
 		int cnt;
 		using (ICryptoTransform transform = CreateTDES(strkey).CreateDecryptor()) {
-			using (CryptoStream stream2 = new CryptoStream(new MemoryStream(srcdat), transform, CryptoStreamMode.Read)) {
-				cnt = stream2.Read(buffer3, 0, buffer3.Length);
+			using (CryptoStream cstream = new CryptoStream(new MemoryStream(srcdat), transform, CryptoStreamMode.Read)) {
+				cnt = cstream.Read(buf, 0, buf.Length);
 			}
 		}
 
 		byte[] ret = new byte[cnt];
-		Buffer.BlockCopy(buffer3,0,ret,0,cnt);
+		Buffer.BlockCopy(buf,0,ret,0,cnt);
 		return ret;
 	}
 	
 	public static TripleDES CreateTDES(string strkey) {
-		byte[] bs = Encoding.UTF8.GetBytes(strkey);
+		byte[] seed = Encoding.UTF8.GetBytes(strkey);
 
-		TripleDESCryptoServiceProvider crypts = new TripleDESCryptoServiceProvider();
+		TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
 
-		byte[] key = crypts.Key;
+		byte[] key = tdes.Key;
 
-		byte[] iv  = crypts.IV;
+		byte[] iv  = tdes.IV;
 
-		Override(bs,key,(byte)0xf0);	
-		Override(bs,iv,(byte)0x0f);	
-		crypts.Key = key;
-		crypts.IV = iv;
-		return crypts;
+		Override(seed,key,0xf0);	
+		Override(seed,iv,0x0f);	
+		tdes.Key = key;
+		tdes.IV = iv;
+		return tdes;
 	}
 
 	public static void  Override(byte[] src, byte[] dst, byte mask) {
