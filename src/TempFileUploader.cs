@@ -70,11 +70,11 @@ partial class TempFileUploader:IDisposable
             string context_value = UploadHelper.GetUploadParam(context, "ContextValue");
             if (!UploadHelper.IsNullOrEmpty(context_value))
             {
-                UploadStateToken tempCryptograph = UploadStateToken.ParseSecureToken(context_value);
+                UploadStateToken token = UploadStateToken.ParseSecureToken(context_value);
               
-                if (!UploadHelper.IsNullOrEmpty(tempCryptograph.TempDirectory))
+                if (!UploadHelper.IsNullOrEmpty(token.TempDirectory))
                 {
-                    tempdir = tempCryptograph.TempDirectory;
+                    tempdir = token.TempDirectory;
                 }
             }
 
@@ -345,11 +345,11 @@ partial class TempFileUploader:IDisposable
         if(read_size > temp_buffer.Length)
             temp_buffer = new byte[read_size];//比读取数组要大
 
-        int read_size2 = filestream.Read(temp_buffer, 0, read_size);
+        int read_count = filestream.Read(temp_buffer, 0, read_size);
             
         int matched_count = 0;
 
-        for (int i = 0; i < read_size2; i++)
+        for (int i = 0; i < read_count; i++)
         {
             byte b = temp_buffer[i];
 
