@@ -9,15 +9,15 @@ internal class ControlIdConverter : StringConverter
 	private object[] GetControlIds(IContainer container)
 	{
 		ComponentCollection components = container.Components;
-		System.Collections.ArrayList arLV = new System.Collections.ArrayList();
+		System.Collections.ArrayList ids = new System.Collections.ArrayList();
 		foreach(object o in components)
 		{
 			Control c = ((IComponent) o) as Control;
 			if (c != null && ! UploadHelper.IsNullOrEmpty(c.ID))
-				arLV.Add(string.Copy(c.ID));
+				ids.Add(string.Copy(c.ID));
 		}
-		arLV.Sort(System.Collections.Comparer.Default);
-		return arLV.ToArray();
+		ids.Sort(System.Collections.Comparer.Default);
+		return ids.ToArray();
 	}
 	public override  StandardValuesCollection GetStandardValues(System.ComponentModel.ITypeDescriptorContext context)
 	{
