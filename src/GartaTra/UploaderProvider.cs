@@ -43,16 +43,16 @@ namespace GartaTra
 			// falling back to "~/UploaderTemp".
 			if (uploader == null)
 			{
-				UploaderSecurityContext du = new UploaderSecurityContext();
+				UploaderSecurityContext securityContext = new UploaderSecurityContext();
 				string contextvalue = UploadHelper.GetUploadParam(context, "ContextValue");
 				if (!UploadHelper.IsNullOrEmpty(contextvalue))
 				{
-					UploadStateToken us = UploadStateToken.ParseSecureToken(contextvalue);
+					UploadStateToken token = UploadStateToken.ParseSecureToken(contextvalue);
 					
-                    du.LoadUploaderSecurity(us,context);
+                    securityContext.LoadUploaderSecurity(token,context);
 
 				}
-				uploader = du;
+				uploader = securityContext;
 			}
             
             if (enableimpersonate)
@@ -664,7 +664,7 @@ namespace GartaTra
             }
             finally
             {
-                System.Threading.Monitor.Exit((object)type);
+                System.Threading.Monitor.Exit(type);
             }
 		}
 	}
