@@ -365,7 +365,7 @@ internal class UploadHelper {
 			
 		const string HEX = "0123456789ABCDEF";
 		
-		int  ci = (int) c;
+		int  ci = c;
 		int lsb = ci & 0xf;
 		int msb = (ci & 0xf0)/0x10;
 		

@@ -14,7 +14,7 @@ namespace GartaTra
 	{
 		protected internal Style _itemLabelStyle;
 
-		[Category("Styles"), DefaultValue((string)null), DesignerSerializationVisibility(DesignerSerializationVisibility.Content), PersistenceMode(PersistenceMode.InnerProperty), NotifyParentProperty(true)]
+		[Category("Styles"), DefaultValue(null), DesignerSerializationVisibility(DesignerSerializationVisibility.Content), PersistenceMode(PersistenceMode.InnerProperty), NotifyParentProperty(true)]
 		public Style ItemLabelStyle
 		{
 			get

@@ -1083,7 +1083,7 @@ namespace GartaTra
 						this.currentStreamState.UploadedLength = 0;
 
 						//获取原始的Request
-						IServiceProvider serviceProvider = (IServiceProvider)context;
+						IServiceProvider serviceProvider = context;
 						this.currentWorkerRequest = (HttpWorkerRequest)serviceProvider.GetService(typeof(HttpWorkerRequest));
 						this.currentStreamWaitingRequest = RequestWrapperFactory.New(this.currentWorkerRequest, this.currentStreamState);
 
