@@ -29,7 +29,7 @@ namespace GartaTra
         {
             // The handler stores per-request state in its fields, so an instance cannot serve two
             // requests.
-            get { return false; ; }
+            get { return false; }
         }
 
         void System.Web.IHttpHandler.ProcessRequest(System.Web.HttpContext context)

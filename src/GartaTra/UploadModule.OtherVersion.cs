@@ -1,6 +1,6 @@
 /*
  * Hooks the ASP.NET pipeline so that uploader posts are handled before any page code runs.
- * BeginRequest_Start resets the per-request fields and serves resource requests. It then prepares
+ * BeginRequestHandlerInternal resets the per-request fields and serves resource requests. It then prepares
  * stream interception for large posts and hands the request to ProcessUploadRequest, either at
  * once or at AcquireRequestState when sessions are allowed. ProcessUploadRequest dispatches on the
  * uploader parameters to chunk handlers, progress reports, stream uploads or a URL rewrite.
@@ -32,7 +32,7 @@ namespace GartaTra
         /// <summary>
         /// Only the exact value "Delay" moves the start of request handling from the asynchronous
         /// begin handler to the ordinary BeginRequest event; any other value, including a missing
-        /// setting, leaves it in Context_BeginRequest.
+        /// setting, leaves it in OnBeginRequest.
         /// </summary>
         static string s_BeginRequestEvent = UploaderUtilities.AppSettings["GartaTra.AjaxUploader.BeginRequest"];
         /// <summary>
@@ -71,13 +71,13 @@ namespace GartaTra
                 s_AllowSession = s_AllowSession.ToLower();
             }
 
-            context.AddOnBeginRequestAsync(new BeginEventHandler(this.Context_BeginRequest), new EndEventHandler(this.Context_EndRequest));
+            context.AddOnBeginRequestAsync(new BeginEventHandler(this.OnBeginRequest), new EndEventHandler(this.OnBeginRequestComplete));
             // Session-enabled uploads are processed here after the session module has run;
             // failures reach Context_Error and per-request disposal happens in
-            // Context_EndRequest2.
+            // OnEndRequest.
             context.AcquireRequestState += new EventHandler(this.Context_AcquireRequestState);
-            context.BeginRequest += new EventHandler(Context_BeginRequest2);
-            context.EndRequest += new EventHandler(this.Context_EndRequest2);
+            context.BeginRequest += new EventHandler(BeginRequestHandler);
+            context.EndRequest += new EventHandler(this.OnEndRequest);
             context.Error += new EventHandler(this.Context_Error);
         }
 
@@ -205,7 +205,7 @@ namespace GartaTra
 
         internal static bool IsModuleRequest(HttpContext context)
         {
-            // True only after BeginRequest_Start has run for this request, since that is where the
+            // True only after BeginRequestHandlerInternal has run for this request, since that is where the
             // module stores itself in Items under its own type.
             return context.Items[typeof(UploadModule)] != null;
         }
@@ -500,7 +500,7 @@ namespace GartaTra
 
         public static bool HandleResource(HttpContext context)
         {
-            // A false result means this is not a resource request, and BeginRequest_Start carries
+            // A false result means this is not a resource request, and BeginRequestHandlerInternal carries
             // on with upload handling; true means the response is complete. Any non-empty type
             // returns true, so an unknown type gets an empty reply.
             if (context.Request.HttpMethod != "GET")
@@ -663,7 +663,7 @@ namespace GartaTra
         internal void ProcessStreamUpload(HttpContext context)
         {
             // Reads the body of a "Dynamic" upload early and publishes progress under StateKey. It
-            // relies on BeginRequest_Start having set state, and request as well when interception
+            // relies on BeginRequestHandlerInternal having set state, and request as well when interception
             // was possible, for this same request.
             int len = context.Request.ContentLength;
 
@@ -1155,7 +1155,7 @@ namespace GartaTra
                     // read the file straight from the intercepted request when the body is still unread.
                     if (request != null && !StreamModeHelper.IsReadEntityBodyCalled(request))
                     {
-                        // When BeginRequest_Start intercepted the request and the body has not
+                        // When BeginRequestHandlerInternal intercepted the request and the body has not
                         // been read yet, RequestFileLoader reads it from the worker request and
                         // the provider saves from its temp file path; if LoadRequest returns
                         // false, saved stays false.
@@ -1216,19 +1216,19 @@ namespace GartaTra
         }
 
         // dispatcher for Begin_OnExecuteRequest event
-        private void Context_BeginRequest2(object source, EventArgs ea)
+        private void BeginRequestHandler(object source, EventArgs ea)
         {
             // The ordinary BeginRequest handler starts processing only when the BeginRequest
-            // setting is "Delay", the reverse of the test in Context_BeginRequest, so just one of
+            // setting is "Delay", the reverse of the test in OnBeginRequest, so just one of
             // the two handlers starts each request.
             HttpContext context = ((HttpApplication)source).Context;
             if (s_BeginRequestEvent == "Delay")
             {
-                this.BeginRequest_Start(context);
+                this.BeginRequestHandlerInternal(context);
             }
         }
 
-        private void BeginRequest_Start(HttpContext context)
+        private void BeginRequestHandlerInternal(HttpContext context)
         {
             //
             // Clear previous state and cache field.
@@ -1239,7 +1239,7 @@ namespace GartaTra
             // requests, so each per-request field is reset here before use.
             this.requeststate = null;
             this.request = null;
-            this.fluashmx4exception = null;
+            this.currentError = null;
             this.PartialFileStreams = null;
             this.state = new UploadStatus();
 
@@ -1294,9 +1294,9 @@ namespace GartaTra
                     {
                         // Any failure turns interception off for this request: request goes back
                         // to null, so later steps use the body as ASP.NET reads it, and the
-                        // exception is kept in fluashmx4exception.
+                        // exception is kept in currentError.
                         this.request = null;
-                        this.fluashmx4exception = ex;
+                        this.currentError = ex;
                     }
 
                 }
@@ -1511,7 +1511,7 @@ namespace GartaTra
         }
 
         // dispatcher for Begin_OnExecuteRequest  event
-        private IAsyncResult Context_BeginRequest(object source, EventArgs args, AsyncCallback callback, object data)
+        private IAsyncResult OnBeginRequest(object source, EventArgs args, AsyncCallback callback, object data)
         {
             // An asynchronous BeginRequest handler that completes synchronously: the work runs
             // inline, and a completed result is passed to the callback before it is returned. It
@@ -1521,7 +1521,7 @@ namespace GartaTra
             if (s_BeginRequestEvent != "Delay")
             {
                 HttpContext context = ((HttpApplication)source).Context;
-                this.BeginRequest_Start(context);
+                this.BeginRequestHandlerInternal(context);
             }
 
             ret = new CompletedAsyncResult(data);
@@ -1538,17 +1538,17 @@ namespace GartaTra
         /// AddOnBeginRequestAsync requires an end handler; no work is pending here because the
         /// begin handler always completes synchronously.
         /// </summary>
-        private void Context_EndRequest(IAsyncResult ar)
+        private void OnBeginRequestComplete(IAsyncResult ar)
         {
         }
 
         /// <summary>
-        /// Per-request fields, reset in BeginRequest_Start. fluashmx4exception keeps the error that
+        /// Per-request fields, reset in BeginRequestHandlerInternal. currentError keeps the error that
         /// turned interception off, and state is the UploadStatus shared with progress polls.
         /// requeststate is the request's HttpWorkerRequest, and request is the value from
         /// StreamModeHelper.New, or null when there is no interception.
         /// </summary>
-        Exception fluashmx4exception;
+        Exception currentError;
         UploadStatus state;
         HttpWorkerRequest requeststate;
         HttpWorkerRequest request;
@@ -1556,7 +1556,7 @@ namespace GartaTra
         internal static void RegisterProvider(HttpContext context, UploaderProvider  fs)
         {
             // Records a provider with the module serving the current request, so
-            // Context_EndRequest2 disposes it; when the module is not in Items nothing is
+            // OnEndRequest disposes it; when the module is not in Items nothing is
             // recorded.
             UploadModule um =  (UploadModule) context.Items[typeof (UploadModule)];
             if (um != null)
@@ -1572,11 +1572,11 @@ namespace GartaTra
         /// Created on first use by RegisterProvider; null means no provider was registered.
         /// </summary>
         private ArrayList PartialFileStreams;
-        private void Context_EndRequest2(object sender, EventArgs e)
+        private void OnEndRequest(object sender, EventArgs e)
         {
             // Disposes each registered provider that is not already disposed, then the request's
             // RequestFileLoader. The finally block calls ImpersonationScope.ClearCurrentState even
-            // if a disposal throws, matching the call at the start of BeginRequest_Start.
+            // if a disposal throws, matching the call at the start of BeginRequestHandlerInternal.
             try
             {
                 HttpContext context = ((HttpApplication) sender).Context;
@@ -1621,7 +1621,7 @@ internal class UploadStatus
     public bool Intercept;
     public string Error;
     /// <summary>
-    /// Set when the record is created, which BeginRequest_Start does at the start of each request.
+    /// Set when the record is created, which BeginRequestHandlerInternal does at the start of each request.
     /// </summary>
     public System.DateTime Start = System.DateTime.Now;
 }
