@@ -23,8 +23,8 @@ using GartaTra;
 		#region static char[] InvalidPathChars
 		static char[] InvalidPathChars = Path.InvalidPathChars;
 		#endregion
-		#region static Hashtable FolderCheckWritedChache
-		static Hashtable FolderCheckWritedChache = new Hashtable();
+		#region static Hashtable writePermissionChecked
+		static Hashtable writePermissionChecked = new Hashtable();
 		#endregion
 
 		#region static char[] IllegalUrlChars="<>".ToCharArray();
@@ -173,9 +173,9 @@ using GartaTra;
 				throw new ArgumentNullException("folderpath");
 			folderpath=folderpath.ToLower();
 
-			lock(FolderCheckWritedChache)
+			lock(writePermissionChecked)
 			{
-				if(FolderCheckWritedChache.ContainsKey(folderpath))return true;
+				if(writePermissionChecked.ContainsKey(folderpath))return true;
 				string path = Path.Combine(folderpath,"writetest_" + Guid.NewGuid().ToString()+".txt");
 				bool canwrite=false;
 				try
@@ -185,7 +185,7 @@ using GartaTra;
 						sw.Write("This is a test");
 					}
 					canwrite=true;
-					FolderCheckWritedChache[folderpath]=folderpath;
+					writePermissionChecked[folderpath]=folderpath;
 				}
 				catch
 				{ }
@@ -405,14 +405,14 @@ using GartaTra;
 		
 		#region static bool ReadRuntimeMaxSizeKB(ref int size)
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		static bool ReadRuntimeMaxSizeKB( ref int size,string _path,params string[] _properityNames)
+		static bool ReadRuntimeMaxSizeKB( ref int size,string sectionpath,params string[] names)
 		{
-			object o=System.Configuration.ConfigurationSettings.GetConfig(_path);
+			object o=System.Configuration.ConfigurationSettings.GetConfig(sectionpath);
 			if(o==null)return false;
 			
-			foreach(string _pn in _properityNames)
+			foreach(string name in names)
 			{
-				o=o.GetType().GetProperty(_pn,BindingFlags.Public|BindingFlags.Instance).GetValue(o,null);
+				o=o.GetType().GetProperty(name,BindingFlags.Public|BindingFlags.Instance).GetValue(o,null);
 				if(o==null)return false;
 			}
 			size=System.Convert.ToInt32(o);
@@ -747,9 +747,9 @@ using GartaTra;
 			
 			ArrayList list=(ArrayList)fmter.Deserialize(data);
 			
-			TempDirectoryToken dpter=new TempDirectoryToken();
-			dpter.TempDirectory=(string)list[0];
-			return dpter;
+			TempDirectoryToken token=new TempDirectoryToken();
+			token.TempDirectory=(string)list[0];
+			return token;
 		}
 
 		internal string ToToken()

@@ -1255,10 +1255,10 @@ namespace GartaTra
             {
                 if (key.StartsWith("AO-"))
                 {
-                    string ss1 = ViewState[key] as string;
-                    if (ss1 != null)
+                    string optionvalue = ViewState[key] as string;
+                    if (optionvalue != null)
                     {
-                        writer.AddAttribute("AdvancedOption" + key.Substring(3), ss1, true);
+                        writer.AddAttribute("AdvancedOption" + key.Substring(3), optionvalue, true);
                     }
                 }
             }
@@ -1398,11 +1398,11 @@ namespace GartaTra
         {
             if (!UploaderUtilities.IsNullOrEmpty(buttonid))
             {
-                Control C1 = FindControl(buttonid);
-                if (C1 == null)
-                    C1 = NamingContainer.FindControl(buttonid);
-                if (C1 != null)
-                    writer.AddAttribute(buttonName, C1.ClientID, true);
+                Control c = FindControl(buttonid);
+                if (c == null)
+                    c = NamingContainer.FindControl(buttonid);
+                if (c != null)
+                    writer.AddAttribute(buttonName, c.ClientID, true);
                 else
                     writer.AddAttribute(buttonName, buttonid, true);
             }
@@ -1428,25 +1428,25 @@ namespace GartaTra
             // add and remove accessor of the three events repeats this pattern.
             add
             {
-                UploaderEventHandler tmp = _FileValidating;
-                UploaderEventHandler tmp2;
+                UploaderEventHandler handler = _FileValidating;
+                UploaderEventHandler previous;
                 do
                 {
-                    tmp2 = tmp;
-                    UploaderEventHandler tmp3 = (UploaderEventHandler)Delegate.Combine(tmp2, value);
-                    tmp = System.Threading.Interlocked.CompareExchange<UploaderEventHandler>(ref _FileValidating, tmp3, tmp2);
-                } while ((object)tmp != (object)tmp2);
+                    previous = handler;
+                    UploaderEventHandler updated = (UploaderEventHandler)Delegate.Combine(previous, value);
+                    handler = System.Threading.Interlocked.CompareExchange<UploaderEventHandler>(ref _FileValidating, updated, previous);
+                } while ((object)handler != (object)previous);
             }
             remove
             {
-                UploaderEventHandler tmp = _FileValidating;
-                UploaderEventHandler tmp2;
+                UploaderEventHandler handler = _FileValidating;
+                UploaderEventHandler previous;
                 do
                 {
-                    tmp2 = tmp;
-                    UploaderEventHandler tmp3 = (UploaderEventHandler)Delegate.Remove(tmp2, value);
-                    tmp = System.Threading.Interlocked.CompareExchange<UploaderEventHandler>(ref _FileValidating, tmp3, tmp2);
-                } while ((object)tmp != (object)tmp2);
+                    previous = handler;
+                    UploaderEventHandler updated = (UploaderEventHandler)Delegate.Remove(previous, value);
+                    handler = System.Threading.Interlocked.CompareExchange<UploaderEventHandler>(ref _FileValidating, updated, previous);
+                } while ((object)handler != (object)previous);
             }
         }
 
@@ -1457,25 +1457,25 @@ namespace GartaTra
         {
             add
             {
-                UploaderEventHandler tmp = _FileUploaded;
-                UploaderEventHandler tmp2;
+                UploaderEventHandler handler = _FileUploaded;
+                UploaderEventHandler previous;
                 do
                 {
-                    tmp2 = tmp;
-                    UploaderEventHandler tmp3 = (UploaderEventHandler)Delegate.Combine(tmp2, value);
-                    tmp = System.Threading.Interlocked.CompareExchange<UploaderEventHandler>(ref _FileUploaded, tmp3, tmp2);
-                } while ((object)tmp != (object)tmp2);
+                    previous = handler;
+                    UploaderEventHandler updated = (UploaderEventHandler)Delegate.Combine(previous, value);
+                    handler = System.Threading.Interlocked.CompareExchange<UploaderEventHandler>(ref _FileUploaded, updated, previous);
+                } while ((object)handler != (object)previous);
             }
             remove
             {
-                UploaderEventHandler tmp = _FileUploaded;
-                UploaderEventHandler tmp2;
+                UploaderEventHandler handler = _FileUploaded;
+                UploaderEventHandler previous;
                 do
                 {
-                    tmp2 = tmp;
-                    UploaderEventHandler tmp3 = (UploaderEventHandler)Delegate.Remove(tmp2, value);
-                    tmp = System.Threading.Interlocked.CompareExchange<UploaderEventHandler>(ref _FileUploaded, tmp3, tmp2);
-                } while ((object)tmp != (object)tmp2);
+                    previous = handler;
+                    UploaderEventHandler updated = (UploaderEventHandler)Delegate.Remove(previous, value);
+                    handler = System.Threading.Interlocked.CompareExchange<UploaderEventHandler>(ref _FileUploaded, updated, previous);
+                } while ((object)handler != (object)previous);
             }
         }
 
@@ -1486,25 +1486,25 @@ namespace GartaTra
         {
             add
             {
-                UploaderBatchEventHandler tmp = _UploadCompleted;
-                UploaderBatchEventHandler tmp2;
+                UploaderBatchEventHandler handler = _UploadCompleted;
+                UploaderBatchEventHandler previous;
                 do
                 {
-                    tmp2 = tmp;
-                    UploaderBatchEventHandler tmp3 = (UploaderBatchEventHandler)Delegate.Combine(tmp2, value);
-                    tmp = System.Threading.Interlocked.CompareExchange<UploaderBatchEventHandler>(ref _UploadCompleted, tmp3, tmp2);
-                } while ((object)tmp != (object)tmp2);
+                    previous = handler;
+                    UploaderBatchEventHandler updated = (UploaderBatchEventHandler)Delegate.Combine(previous, value);
+                    handler = System.Threading.Interlocked.CompareExchange<UploaderBatchEventHandler>(ref _UploadCompleted, updated, previous);
+                } while ((object)handler != (object)previous);
             }
             remove
             {
-                UploaderBatchEventHandler tmp = _UploadCompleted;
-                UploaderBatchEventHandler tmp2;
+                UploaderBatchEventHandler handler = _UploadCompleted;
+                UploaderBatchEventHandler previous;
                 do
                 {
-                    tmp2 = tmp;
-                    UploaderBatchEventHandler tmp3 = (UploaderBatchEventHandler)Delegate.Remove(tmp2, value);
-                    tmp = System.Threading.Interlocked.CompareExchange<UploaderBatchEventHandler>(ref _UploadCompleted, tmp3, tmp2);
-                } while ((object)tmp != (object)tmp2);
+                    previous = handler;
+                    UploaderBatchEventHandler updated = (UploaderBatchEventHandler)Delegate.Remove(previous, value);
+                    handler = System.Threading.Interlocked.CompareExchange<UploaderBatchEventHandler>(ref _UploadCompleted, updated, previous);
+                } while ((object)handler != (object)previous);
             }
         }
 
@@ -1555,7 +1555,7 @@ namespace GartaTra
         /// Becomes true once TempDirectory is given a non-null value; GetTempDirectory then skips
         /// the system temp fallbacks and goes straight to that folder.
         /// </summary>
-        bool _TempDirectoryPropertyValuea = false;
+        bool _TempDirectory_IsSet = false;
         [DefaultValue(DEFAULT_TEMP_DIRECTORY)]
         public string TempDirectory
         {
@@ -1571,12 +1571,12 @@ namespace GartaTra
                 if (value == null)
                 {
                     this._TempDirectory = DEFAULT_TEMP_DIRECTORY;
-                    _TempDirectoryPropertyValuea = false;
+                    _TempDirectory_IsSet = false;
                 }
                 else
                 {
                     this._TempDirectory = value;
-                    _TempDirectoryPropertyValuea = true;
+                    _TempDirectory_IsSet = true;
                 }
             }
         }
@@ -1641,7 +1641,7 @@ namespace GartaTra
                 }
 
 
-                if (!this._TempDirectoryPropertyValuea && AutoUseSystemTempFolder)
+                if (!this._TempDirectory_IsSet && AutoUseSystemTempFolder)
                 {
                     string dir;
                     // A SecurityException while building or checking the system temp path moves on
@@ -1877,7 +1877,7 @@ namespace GartaTra
         void ValidateUploadingFile(string fileName)
         {
             int fileSize = 0;
-            string fileOrginalName = null, fileContentType = null;
+            string fileOriginalName = null, fileContentType = null;
             string tempfilepath = null;
             Stream inputStream = null;
 
@@ -1894,7 +1894,7 @@ namespace GartaTra
             if (normalFile != null && !UploaderUtilities.IsNullOrEmpty(normalFile.FileName))
             {
                 fileSize = normalFile.ContentLength;
-                fileOrginalName = normalFile.FileName;
+                fileOriginalName = normalFile.FileName;
                 fileContentType = normalFile.ContentType;
                 inputStream = normalFile.InputStream;
             }
@@ -1904,7 +1904,7 @@ namespace GartaTra
                 if (sm != null && sm.HasFile)
                 {
                     fileSize = sm.FileLength;
-                    fileOrginalName = sm.FileName;
+                    fileOriginalName = sm.FileName;
                     fileContentType = sm.FileType;
                     tempfilepath = sm.TempFilePath;
                 }
@@ -1922,13 +1922,13 @@ namespace GartaTra
             // The posted _AjaxUploaderFileName_, reduced by GetFileName, replaces the name that
             // came with the file.
             if (!UploaderUtilities.IsNullOrEmpty(fileName))
-                fileOrginalName = UploaderUtilities.GetFileName(fileName);
+                fileOriginalName = UploaderUtilities.GetFileName(fileName);
             // Any validation, storage or handler exception becomes an error reply carrying
             // _ValidationServerData, and the finally closes the posted stream on both outcomes.
             // FileUploaded is not raised here; it fires on the later postback.
             try
             {
-                args = ProcessUploadedFile(fileSize, fileOrginalName, fileContentType, tempfilepath, inputStream);
+                args = ProcessUploadedFile(fileSize, fileOriginalName, fileContentType, tempfilepath, inputStream);
             }
             catch (Exception ex)
             {

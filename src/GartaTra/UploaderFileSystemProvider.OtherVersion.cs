@@ -328,7 +328,7 @@ namespace GartaTra
         /// (6 hours) before it is deleted.
         /// </summary>
         static int expiredMinute = 5, expiredCheckMins = 60*6;
-        static DateTime lastMaintainDate2;
+        static DateTime lastMaintainDate;
         public override void Maintain()
         {
             UploaderFileSystemProvider.CleanupStaleFiles(this.GetTempDirectoryPath());
@@ -337,18 +337,18 @@ namespace GartaTra
         internal static void CleanupStaleFiles(string basedir)
         {
             // Double-checked: a cheap check without the lock, then a second check under the lock,
-            // so only one caller per window scans the directory. lastMaintainDate2 starts at
+            // so only one caller per window scans the directory. lastMaintainDate starts at
             // DateTime.MinValue, so the first call always proceeds.
-            TimeSpan interval = DateTime.Now - lastMaintainDate2;
+            TimeSpan interval = DateTime.Now - lastMaintainDate;
             if (interval.TotalMinutes < expiredMinute)
                 return;
             lock (typeof(UploadModule))
             {
-                interval = DateTime.Now - lastMaintainDate2;
+                interval = DateTime.Now - lastMaintainDate;
                 if (interval.TotalMinutes < expiredMinute)
                     return;
 
-                lastMaintainDate2 = DateTime.Now;
+                lastMaintainDate = DateTime.Now;
 
                 if (Directory.Exists(basedir))
                 {                                        

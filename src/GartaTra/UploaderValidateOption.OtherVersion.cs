@@ -636,11 +636,11 @@ namespace GartaTra
 		{
 			return Encoding.ASCII.GetBytes(str);
 		}
-		private string ByteCompare(UploaderProvider upprovider,Guid fileGuid,int startpos,byte[] data)
+		private string ByteCompare(UploaderProvider provider,Guid fileGuid,int startpos,byte[] data)
 		{
 			int readlen;
 			byte[] readdata=new byte[data.Length]; 
-			using(Stream fs=upprovider.OpenStream(fileGuid))
+			using(Stream fs=provider.OpenStream(fileGuid))
 			{
 				if(startpos>0)
 				{
