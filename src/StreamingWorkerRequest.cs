@@ -11,7 +11,7 @@ class StreamingWorkerRequest : WorkerRequestWrapper
 {                     
     DateTime _lastReadTime;
 
-    UploadStatus _us;
+    UploadStatus _status;
 
     int _readSpeedKB;
     TempFileUploader _streamRequest;
@@ -26,7 +26,7 @@ class StreamingWorkerRequest : WorkerRequestWrapper
         : base(wr)
     {
         _lastReadTime = DateTime.Now;           
-        _us = status;
+        _status = status;
 
         byte[] preloadedEntityBody = wr.GetPreloadedEntityBody();
         if (preloadedEntityBody != null)
@@ -105,17 +105,17 @@ class StreamingWorkerRequest : WorkerRequestWrapper
 
 
          int readsize = InnerRequest.ReadEntityBody(buffer, size);                
-         _us.UploadedLength += readsize;
+         _status.UploadedLength += readsize;
 
          if (_readSpeedKB > 0)//限速
          {
              while (true)
              {
-                 TimeSpan sp = DateTime.Now - _lastReadTime;
+                 TimeSpan elapsed = DateTime.Now - _lastReadTime;
 
-                 if (sp.TotalSeconds > 0)
+                 if (elapsed.TotalSeconds > 0)
                  {
-                     double readSpeed = (_us.UploadedLength) / sp.TotalSeconds;
+                     double readSpeed = (_status.UploadedLength) / elapsed.TotalSeconds;
                      double maxSpeed = _readSpeedKB * 1000;
 
                      if (readSpeed > maxSpeed)
@@ -125,7 +125,7 @@ class StreamingWorkerRequest : WorkerRequestWrapper
                  }
                  else
                  {
-                     if (_us.UploadedLength <= _readSpeedKB * 1024)
+                     if (_status.UploadedLength <= _readSpeedKB * 1024)
                          break;                        
                      
                      Thread.Sleep(1000);

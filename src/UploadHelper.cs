@@ -149,9 +149,9 @@ internal class UploadHelper {
 			if( !IsNullOrEmpty(rawUrl) ) {
 				int n = rawUrl.IndexOf('?');
 				if( n != -1 ) {
-					string[] pps = rawUrl.Substring( n + 1 ).Split('&');
+					string[] parameters = rawUrl.Substring( n + 1 ).Split('&');
 					string filter = name + "=";
-					foreach( string s in pps ) {
+					foreach( string s in parameters ) {
 						if( s.ToLower().StartsWith(filter.ToLower()) ) {
 							val = s.Substring(filter.Length);
 							val = System.Web.HttpUtility.UrlDecode(val);
